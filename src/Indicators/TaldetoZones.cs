@@ -249,7 +249,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             // Any decision that is null or not Allowed counts as unlicensed; the decision's
             // message is preferred, else "ok" or "unlicensed" by the outcome.
             try {
-                var decision = Taldeto.Licensing.LicenseGuard.Check(LicenseProduct, null);
+                var decision = global::Taldeto.Licensing.LicenseGuard.Check(LicenseProduct, null);
                 licenseOk = decision != null && decision.Allowed;
                 licenseMsg = decision == null || string.IsNullOrEmpty(decision.Message)
                     ? (licenseOk ? "ok" : "unlicensed") : decision.Message;

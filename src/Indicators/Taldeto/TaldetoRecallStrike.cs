@@ -425,7 +425,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 				// Guarded by printedReady so the status line is printed once, even if Realtime is
 				// entered again.
 				printedReady = true;
-				string chartDesc = SeriesDesc(primaryIdx);
+				string chartDesc = SeriesDesc(0);
 				string rsiDesc   = SeriesDesc(rsiIdx);
 				Print("Taldeto Strike - Recall online  chart[0]=" + chartDesc
 					+ "  rsi[" + rsiIdx + "]=" + rsiDesc

@@ -693,8 +693,8 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
                 float yO = cs.GetYByValue(o);
                 float yC = cs.GetYByValue(c);
                 bool up = c >= o;
-                var cup = C(26, 178, 214, 0.95f), cup2 = C(125, 240, 255, 0.95f);
-                var cdn = C(34, 54, 82, 0.95f), cdn2 = C(78, 120, 160, 0.95f);
+                Color4 cup = C(26, 178, 214, 0.95f), cup2 = C(125, 240, 255, 0.95f);
+                Color4 cdn = C(34, 54, 82, 0.95f), cdn2 = C(78, 120, 160, 0.95f);
                 Color4 body = up ? cup : cdn, wick = up ? cup2 : cdn2;
                 // Override brushes set in OnBarUpdate (strike, charge and white outline colours)
                 // win over the palette. They belong to the chart and are never added to junk.
