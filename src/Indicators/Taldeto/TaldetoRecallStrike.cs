@@ -1972,8 +1972,6 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 			}
 			else if (padLive && padCoiled)
 			{
-				if (fastChart)
-					return;
 				dir = ActiveDir();
 				if (dir == 0)
 					return;

@@ -1213,7 +1213,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
             float sy = y + panelH - 30;
             Fill(x0, sy, tw, 1, DimCol(0.22f));
             float py = y + panelH - 22;
-            PipRow(x0, py, padCoiled ? padCharge : 0, 18, 7);
+            PipRow(x0, py, padLive && padCoiled ? padCharge : 0, 18, 7);
             string cl = !padLive ? "NO PAD" : padCoiled ? (padCharge >= ChargeMax ? "ARMED" : "COILING") : padNear ? "APPROACH" : "STANDBY";
             string sTxt = cl;
             if (padLive && TickSize > 0)
