@@ -46,11 +46,13 @@ namespace Host
                 if (ind != null) host.Add(ind);
             }
             if (style != null) host.ChartStyle = Create(style) as ChartStyle;
+            AtmStrategy template = null;
             if (atm != null)
             {
                 int[] ticks = atm.Split(',').Select(t => int.Parse(t, CultureInfo.InvariantCulture)).ToArray();
-                AtmStrategy.AddTemplate(new AtmStrategy { Template = "Taldeto ATM", EntryQuantity = 1, DefaultQuantity = 1,
-                    Brackets = new[] { new Bracket { StopLoss = ticks[0], Target = ticks[1] } } });
+                template = new AtmStrategy { Template = "Taldeto ATM", EntryQuantity = 1, DefaultQuantity = 1,
+                    Brackets = new[] { new Bracket { StopLoss = ticks[0], Target = ticks[1] } } };
+                AtmStrategy.AddTemplate(template);
             }
 
             TaldetoStrikeBreakerFeed.Fired += s => NinjaScriptBase.Output(string.Format(CultureInfo.InvariantCulture,
@@ -60,7 +62,7 @@ namespace Host
 
             if (chart)
             {
-                try { RunInWindow(host, atm != null ? "Taldeto ATM" : null); }
+                try { RunInWindow(host, template); }
                 catch (Exception ex) { NinjaScriptBase.Output("Chart: no chart window here (it needs WPF): " + ex.Message); }
             }
             else { host.Run(); host.Terminate(); }
@@ -100,11 +102,10 @@ namespace Host
         }
 
         /// <summary>A chart window (needs WPF): the chart control and a Chart Trader in its root grid; the scripts run on its dispatcher until it is closed.</summary>
-        private static void RunInWindow(ChartHost host, string atmTemplate)
+        private static void RunInWindow(ChartHost host, AtmStrategy template)
         {
             var chart = new ChartControl(new ChartBars(host.Bars));
-            var trader = new ChartTrader { Account = host.Account, Instrument = host.Instrument, Quantity = 1 };
-            if (atmTemplate != null) trader.AtmStrategy = new AtmStrategy { Template = atmTemplate };
+            var trader = new ChartTrader { Account = host.Account, Instrument = host.Instrument, Quantity = 1, AtmStrategy = template };
             var grid = new System.Windows.Controls.Grid();
             grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition());
             grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(240) });

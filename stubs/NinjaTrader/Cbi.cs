@@ -224,11 +224,9 @@ namespace NinjaTrader.Cbi
             double level = stop ? o.StopPrice : o.LimitPrice;
             // A buy stop and a sell limit trade at or above their price; a sell stop and a buy limit at or below it.
             bool up = o.IsBuy == stop;
-            bool hit = up ? bar.High >= level : bar.Low <= level;
-            price = up ? Math.Max(level, bar.Open) : Math.Min(level, bar.Open);
-            if (!stop) price = level;
-            if (o.OrderType == OrderType.StopLimit) price = o.LimitPrice;
-            return hit;
+            // A limit fills at its price; a stop at its price, or at the open when the bar opened beyond it.
+            price = o.OrderType == OrderType.StopLimit ? o.LimitPrice : !stop ? level : up ? Math.Max(level, bar.Open) : Math.Min(level, bar.Open);
+            return up ? bar.High >= level : bar.Low <= level;
         }
 
         private void Fill(Order o, double price)
