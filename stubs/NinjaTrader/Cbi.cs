@@ -9,9 +9,9 @@ using NinjaTrader.NinjaScript;
 namespace NinjaTrader.Cbi
 {
     public enum OrderAction { Buy, BuyToCover, Sell, SellShort }
-    public enum OrderType { Limit, Market, MIT, StopMarket, StopLimit }
-    public enum OrderState { Initialized, Submitted, Accepted, Working, ChangePending, ChangeSubmitted, CancelPending, Cancelled, PartFilled, Filled, Rejected, Unknown }
-    public enum TimeInForce { Day, Gtc }
+    public enum OrderType { Limit, Market, StopMarket, StopLimit }
+    public enum OrderState { Initialized, Accepted, Working, PartFilled, Filled, Cancelled, Rejected }
+    public enum TimeInForce { Day }
     public enum MarketPosition { Flat, Long, Short }
 
     public class MasterInstrument
@@ -85,7 +85,6 @@ namespace NinjaTrader.Cbi
         public string Name { get; internal set; }
         /// <summary>A new stop price, staged here and applied by Account.Change.</summary>
         public double StopPriceChanged { get; set; }
-        public double LimitPriceChanged { get; set; }
 
         internal bool IsBuy { get { return OrderAction == OrderAction.Buy || OrderAction == OrderAction.BuyToCover; } }
         internal bool IsLive { get { return OrderState == OrderState.Accepted || OrderState == OrderState.Working || OrderState == OrderState.PartFilled; } }
@@ -163,7 +162,7 @@ namespace NinjaTrader.Cbi
             Raise(filled);
         }
 
-        /// <summary>Applies each working order's StopPriceChanged (and LimitPriceChanged) when set.</summary>
+        /// <summary>Applies each working order's StopPriceChanged when set.</summary>
         public void Change(IEnumerable<Order> toChange)
         {
             lock (sync)
@@ -171,8 +170,7 @@ namespace NinjaTrader.Cbi
                 {
                     if (o == null || !o.IsLive) continue;
                     if (o.StopPriceChanged > 0) o.StopPrice = o.StopPriceChanged;
-                    if (o.LimitPriceChanged > 0) o.LimitPrice = o.LimitPriceChanged;
-                    o.StopPriceChanged = o.LimitPriceChanged = 0;
+                    o.StopPriceChanged = 0;
                     Event(o, o.OrderState, "changed");
                 }
         }
@@ -210,12 +208,6 @@ namespace NinjaTrader.Cbi
                 lastPrice[instrument] = bar.Close;
             }
             Raise(filled);
-        }
-
-        internal double LastPrice(Instrument instrument)
-        {
-            double last;
-            lock (sync) return lastPrice.TryGetValue(instrument, out last) ? last : 0;
         }
 
         private static bool Trades(Order o, Data.Bar bar, out double price)

@@ -8,7 +8,7 @@ using NinjaTrader.Cbi;
 
 namespace NinjaTrader.Data
 {
-    public enum BarsPeriodType { Tick = 0, Volume = 1, Range = 2, Second = 3, Minute = 4, Day = 5 }
+    public enum BarsPeriodType { Second, Minute }
 
     public class BarsPeriod
     {
@@ -70,7 +70,6 @@ namespace NinjaTrader.Data
         public double GetHigh(int index)    { return At(index).High; }
         public double GetLow(int index)     { return At(index).Low; }
         public double GetClose(int index)   { return At(index).Close; }
-        public long GetVolume(int index)    { return At(index).Volume; }
 
         /// <summary>The first bar whose time is at or after the time; the last bar when none is.</summary>
         public int GetBar(DateTime time)
@@ -148,13 +147,11 @@ namespace NinjaTrader.Data
     {
         public SessionIterator(Bars bars) { }
 
-        public DateTime ActualSessionBegin { get; private set; }
         public DateTime ActualSessionEnd { get; private set; }
 
         public bool GetNextSession(DateTime time, bool includesEndTimeStamp)
         {
             DateTime day = includesEndTimeStamp ? Bars.Session(time) : time.Date;
-            ActualSessionBegin = day;
             ActualSessionEnd = day.AddDays(1);
             return true;
         }

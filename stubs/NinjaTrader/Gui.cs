@@ -7,7 +7,7 @@ using NinjaTrader.Data;
 
 namespace NinjaTrader.Gui
 {
-    public enum PlotStyle { Bar, Block, Cross, Dot, Hash, HLine, Line, Square, TriangleDown, TriangleUp }
+    public enum PlotStyle { Dot, Line }
 
     public class Stroke
     {
@@ -53,7 +53,7 @@ namespace NinjaTrader.Gui.Tools
 
 namespace NinjaTrader.Gui.Chart
 {
-    public enum ChartStyleType { Box = 0, CandleStick = 1, LineOnClose = 2, OHLC = 3 }
+    public enum ChartStyleType { CandleStick }
 
     public class ChartPanel
     {

@@ -8,9 +8,9 @@ using NinjaTrader.Data;
 
 namespace NinjaTrader.NinjaScript
 {
-    public enum State { SetDefaults, Configure, Active, DataLoaded, Historical, Transition, Realtime, Terminated, Finalized }
+    public enum State { SetDefaults, Configure, DataLoaded, Historical, Realtime, Terminated }
     public enum Calculate { OnBarClose, OnEachTick, OnPriceChange }
-    public enum MaximumBarsLookBack { TwoHundredFiftySix, Infinite }
+    public enum MaximumBarsLookBack { Infinite }
 
     [AttributeUsage(AttributeTargets.Property)]
     public sealed class NinjaScriptPropertyAttribute : Attribute { }
@@ -28,9 +28,9 @@ namespace NinjaTrader.NinjaScript
     public sealed class PriceSeries : ISeries<double>
     {
         private readonly Func<int, double> field;
-        public Bars Bars { get; private set; }
+        internal Bars Bars { get; private set; }
 
-        public PriceSeries(Bars bars, Func<int, double> field) { Bars = bars; this.field = field; }
+        internal PriceSeries(Bars bars, Func<int, double> field) { Bars = bars; this.field = field; }
 
         public double this[int barsAgo] { get { return field(Bars.IndexAgo(barsAgo)); } }
         public int Count { get { return Bars.CurrentBar + 1; } }
@@ -42,7 +42,7 @@ namespace NinjaTrader.NinjaScript
     public sealed class TimeSeries : ISeries<DateTime>
     {
         private readonly Bars bars;
-        public TimeSeries(Bars bars) { this.bars = bars; }
+        internal TimeSeries(Bars bars) { this.bars = bars; }
         public DateTime this[int barsAgo] { get { return bars.GetTime(bars.IndexAgo(barsAgo)); } }
         public int Count { get { return bars.CurrentBar + 1; } }
         public bool IsValidDataPointAt(int barIndex) { return barIndex >= 0 && barIndex < bars.Count; }
