@@ -80,7 +80,7 @@ namespace NinjaTrader.Hosting
             {
                 if (e.Item4 == null)
                 {
-                    Account.OnBar(Instrument, new Bar { Time = e.Item1, Open = Bars.GetOpen(e.Item3), High = Bars.GetHigh(e.Item3), Low = Bars.GetLow(e.Item3), Close = Bars.GetClose(e.Item3) });
+                    Account.OnBar(Instrument, Bars.At(e.Item3));
                     Bars.CurrentBar = e.Item3;
                     foreach (Indicator ind in Live()) Update(ind, 0);
                 }

@@ -91,7 +91,7 @@ namespace NinjaTrader.Data
             return CurrentBar - barsAgo;
         }
 
-        private Bar At(int index)
+        internal Bar At(int index)
         {
             if (index < 0 || index >= bars.Count)
                 throw new ArgumentOutOfRangeException("index", "bar index " + index + " is outside 0.." + (bars.Count - 1));
