@@ -70,6 +70,9 @@ namespace Taldeto.Tests
             Assert.Equal(2, viaSuffix.Rung);
             Assert.Equal(0f, viaSuffix.LaneFrac);
             Assert.Null(TaldetoRecallChargeFeed.Get("CH 03-27"));
+            // A snapshot older than ten minutes counts as absent.
+            viaSuffix.Stamp = System.DateTime.UtcNow.AddSeconds(-601);
+            Assert.Null(TaldetoRecallChargeFeed.Get("CG 03-27"));
             Assert.Null(TaldetoRecallChargeFeed.Get(null));
         }
 
