@@ -24,29 +24,24 @@ namespace NinjaTrader.NinjaScript
         T GetValueAt(int barIndex);
     }
 
-    /// <summary>One price field (open, high, low, close) of a Bars object.</summary>
-    public sealed class PriceSeries : ISeries<double>
+    /// <summary>One field of each bar of a Bars object, read bars-ago from its current bar or by index.</summary>
+    public class BarsSeries<T> : ISeries<T>
     {
-        private readonly Func<int, double> field;
+        private readonly Func<int, T> field;
         internal Bars Bars { get; private set; }
 
-        internal PriceSeries(Bars bars, Func<int, double> field) { Bars = bars; this.field = field; }
+        internal BarsSeries(Bars bars, Func<int, T> field) { Bars = bars; this.field = field; }
 
-        public double this[int barsAgo] { get { return field(Bars.IndexAgo(barsAgo)); } }
+        public T this[int barsAgo] { get { return field(Bars.IndexAgo(barsAgo)); } }
         public int Count { get { return Bars.CurrentBar + 1; } }
         public bool IsValidDataPointAt(int barIndex) { return barIndex >= 0 && barIndex < Bars.Count; }
-        public double GetValueAt(int barIndex) { return field(barIndex); }
+        public T GetValueAt(int barIndex) { return field(barIndex); }
     }
 
-    /// <summary>Bar times read bars-ago.</summary>
-    public sealed class TimeSeries : ISeries<DateTime>
+    /// <summary>One price field (open, high, low, close) of a Bars object.</summary>
+    public sealed class PriceSeries : BarsSeries<double>
     {
-        private readonly Bars bars;
-        internal TimeSeries(Bars bars) { this.bars = bars; }
-        public DateTime this[int barsAgo] { get { return bars.GetTime(bars.IndexAgo(barsAgo)); } }
-        public int Count { get { return bars.CurrentBar + 1; } }
-        public bool IsValidDataPointAt(int barIndex) { return barIndex >= 0 && barIndex < bars.Count; }
-        public DateTime GetValueAt(int barIndex) { return bars.GetTime(barIndex); }
+        internal PriceSeries(Bars bars, Func<int, double> field) : base(bars, field) { }
     }
 
     /// <summary>A script's own values, one slot per bar of the script's primary bars.</summary>
@@ -97,7 +92,7 @@ namespace NinjaTrader.NinjaScript
         private static readonly object outputLock = new object();
         private Bars[] barsArray;
         private PriceSeries[] opens, highs, lows, closes;
-        private TimeSeries[] times;
+        private BarsSeries<DateTime>[] times;
         internal readonly List<BarsPeriod> AddedPeriods = new List<BarsPeriod>();
 
         /// <summary>Where Print and the host's messages go (the output window); the console by default.</summary>
@@ -132,7 +127,7 @@ namespace NinjaTrader.NinjaScript
                 highs = value.Select(b => new PriceSeries(b, b.GetHigh)).ToArray();
                 lows = value.Select(b => new PriceSeries(b, b.GetLow)).ToArray();
                 closes = value.Select(b => new PriceSeries(b, b.GetClose)).ToArray();
-                times = value.Select(b => new TimeSeries(b)).ToArray();
+                times = value.Select(b => new BarsSeries<DateTime>(b, b.GetTime)).ToArray();
             }
         }
 
@@ -148,12 +143,12 @@ namespace NinjaTrader.NinjaScript
         public PriceSeries[] Highs { get { return highs; } }
         public PriceSeries[] Lows { get { return lows; } }
         public PriceSeries[] Closes { get { return closes; } }
-        public TimeSeries[] Times { get { return times; } }
+        public BarsSeries<DateTime>[] Times { get { return times; } }
         public PriceSeries Open { get { return opens == null ? null : opens[BarsInProgress]; } }
         public PriceSeries High { get { return highs == null ? null : highs[BarsInProgress]; } }
         public PriceSeries Low { get { return lows == null ? null : lows[BarsInProgress]; } }
         public PriceSeries Close { get { return closes == null ? null : closes[BarsInProgress]; } }
-        public TimeSeries Time { get { return times == null ? null : times[BarsInProgress]; } }
+        public BarsSeries<DateTime> Time { get { return times == null ? null : times[BarsInProgress]; } }
         public int[] CurrentBars { get { return barsArray == null ? new int[0] : barsArray.Select(b => b.CurrentBar).ToArray(); } }
         public int CurrentBar { get { return barsArray == null ? -1 : barsArray[BarsInProgress].CurrentBar; } }
 
