@@ -19,7 +19,7 @@ namespace Host
 {
     public static class Program
     {
-        private const string Usage = "usage: Host <IndicatorClass>[,<IndicatorClass>...] <bars.csv> <instrument> <period> [--style <ChartStyleClass>] [--chart] [--atm <ticks stop>,<ticks target>]";
+        private const string Usage = "usage: Host <IndicatorClass>[,<IndicatorClass>...] <bars.csv> <instrument> <period> [--style <ChartStyleClass>] [--chart] [--atm <ticks stop>,<ticks target>] [--live <bars>]";
         private static readonly string[] Namespaces = {
             "NinjaTrader.NinjaScript.Indicators.Taldeto.", "NinjaTrader.NinjaScript.Indicators.", "NinjaTrader.NinjaScript.ChartStyles." };
 
@@ -27,9 +27,11 @@ namespace Host
         public static int Main(string[] args)
         {
             var rest = new List<string>(args);
-            string style = Option(rest, "--style"), atm = Option(rest, "--atm");
+            string style = Option(rest, "--style"), atm = Option(rest, "--atm"), liveOption = Option(rest, "--live");
             bool chart = rest.Remove("--chart");
-            if (rest.Count != 4) { Console.Error.WriteLine(Usage); return 2; }
+            int live = 0;
+            if (rest.Count != 4 || (liveOption != null && !int.TryParse(liveOption, NumberStyles.None, CultureInfo.InvariantCulture, out live)))
+            { Console.Error.WriteLine(Usage); return 2; }
 
             Instrument instrument = Instrument.GetInstrument(rest[2], false);
             if (instrument == null) { Console.Error.WriteLine("Unknown instrument '" + rest[2] + "'."); return 2; }
@@ -39,7 +41,7 @@ namespace Host
             catch (Exception ex) { Console.Error.WriteLine(ex.Message); return 2; }
 
             var host = new ChartHost(instrument, period, seconds);
-            NinjaScriptBase.Output("Chart: " + instrument.FullName + " " + period + ", " + host.Bars.Count + " bars from " + seconds.Count + " 1-second bars");
+            NinjaScriptBase.Output("Chart: " + instrument.FullName + " " + period + ", " + host.Bars.Count + " bars from " + seconds.Count + " 1-second bars" + (live > 0 ? ", the last " + live + " live" : ""));
             foreach (string name in rest[0].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 var ind = Create(name) as Indicator;
@@ -62,10 +64,15 @@ namespace Host
 
             if (chart)
             {
-                try { RunInWindow(host, template); }
+                try { RunInWindow(host, template, live); }
                 catch (Exception ex) { NinjaScriptBase.Output("Chart: no chart window here (it needs WPF): " + ex.Message); }
             }
-            else { host.Run(); host.Terminate(); }
+            else
+            {
+                host.Run(live);
+                while (host.FeedLive()) { }
+                host.Terminate();
+            }
 
             PrintFeeds(instrument, host.Account);
             return 0;
@@ -101,8 +108,9 @@ namespace Host
             return null;
         }
 
-        /// <summary>A chart window (needs WPF): the chart control and a Chart Trader in its root grid; the scripts run on its dispatcher until it is closed.</summary>
-        private static void RunInWindow(ChartHost host, AtmStrategy template)
+        /// <summary>A chart window (needs WPF): the chart control and a Chart Trader in its root grid; the scripts run on its dispatcher,
+        /// the live bars one per timer tick, until it is closed.</summary>
+        private static void RunInWindow(ChartHost host, AtmStrategy template, int live)
         {
             var chart = new ChartControl(new ChartBars(host.Bars));
             var trader = new ChartTrader { Account = host.Account, Instrument = host.Instrument, Quantity = 1, AtmStrategy = template };
@@ -114,8 +122,10 @@ namespace Host
             grid.Children.Add(trader);
             var window = new System.Windows.Window { Title = host.Instrument.FullName + " " + host.Bars.BarsPeriod, Width = 1280, Height = 720, Content = grid };
             host.ChartControl = chart;
-            window.Loaded += (s, e) => window.Dispatcher.InvokeAsync(host.Run);
-            window.Closed += (s, e) => { host.Terminate(); window.Dispatcher.InvokeShutdown(); };
+            var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
+            timer.Tick += (s, e) => { if (!host.FeedLive()) timer.Stop(); };
+            window.Loaded += (s, e) => window.Dispatcher.InvokeAsync(() => { host.Run(live); timer.Start(); });
+            window.Closed += (s, e) => { timer.Stop(); host.Terminate(); window.Dispatcher.InvokeShutdown(); };
             window.Show();
             System.Windows.Threading.Dispatcher.Run();
         }

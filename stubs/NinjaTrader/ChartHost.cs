@@ -1,6 +1,6 @@
 // Stand-in for the trading platform's part in running scripts on one chart: it steps each script
 // through its states, builds its bars from 1-second bars and calls OnBarUpdate for every closed bar,
-// in time order. Not the platform; see README.
+// in time order, and after Realtime plays the chart's last bars live. Not the platform; see README.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -17,6 +17,8 @@ namespace NinjaTrader.Hosting
     {
         private readonly IList<Bar> seconds;
         private readonly List<Indicator> indicators = new List<Indicator>();
+        private List<Tuple<DateTime, int, int, Indicator>> pending;
+        private int next;
 
         public ChartHost(Instrument instrument, BarsPeriod period, IList<Bar> seconds)
         {
@@ -37,11 +39,12 @@ namespace NinjaTrader.Hosting
 
         public void Add(Indicator indicator) { indicators.Add(indicator); }
 
-        /// <summary>Runs the chart's scripts from SetDefaults through the history, bar by bar, to Realtime.</summary>
-        public void Run()
+        /// <summary>Runs the chart's scripts from SetDefaults through the history, bar by bar, to Realtime; the chart's last
+        /// <paramref name="live"/> bars are left for <see cref="FeedLive"/>.</summary>
+        public void Run(int live = 0)
         {
             Start();
-            Feed();
+            Feed(live);
             Finish();
         }
 
@@ -68,27 +71,42 @@ namespace NinjaTrader.Hosting
             foreach (Indicator ind in Live()) Step(ind, State.Historical);
         }
 
-        /// <summary>Calls OnBarUpdate once per closed bar of every series, in time order, the primary series first on equal times.</summary>
-        public void Feed()
+        /// <summary>Calls OnBarUpdate once per closed bar of every series, in time order, the primary series first on equal times,
+        /// up to the chart's last <paramref name="live"/> bars.</summary>
+        public void Feed(int live = 0)
         {
             var events = new List<Tuple<DateTime, int, int, Indicator>>();
             for (int i = 0; i < Bars.Count; i++) events.Add(Tuple.Create(Bars.GetTime(i), 0, i, (Indicator)null));
             foreach (Indicator ind in Live())
                 for (int s = 1; s < ind.BarsArray.Length; s++)
                     for (int i = 0; i < ind.BarsArray[s].Count; i++) events.Add(Tuple.Create(ind.BarsArray[s].GetTime(i), s, i, ind));
-            foreach (var e in events.OrderBy(e => e.Item1).ThenBy(e => e.Item2))
+            pending = events.OrderBy(e => e.Item1).ThenBy(e => e.Item2).ToList();
+            next = 0;
+            while (next < pending.Count && (pending[next].Item4 != null || pending[next].Item3 < Bars.Count - live)) Play(pending[next++]);
+        }
+
+        /// <summary>Feeds the next live bar of the chart, with the added series' bars up to the one after it, then the chart
+        /// paints; false when no live bar was left.</summary>
+        public bool FeedLive()
+        {
+            if (pending == null || next >= pending.Count) return false;
+            do Play(pending[next++]); while (next < pending.Count && pending[next].Item4 != null);
+            if (ChartControl != null) ChartControl.InvalidateVisual();
+            return true;
+        }
+
+        private void Play(Tuple<DateTime, int, int, Indicator> e)
+        {
+            if (e.Item4 == null)
             {
-                if (e.Item4 == null)
-                {
-                    Account.OnBar(Instrument, Bars.At(e.Item3));
-                    Bars.CurrentBar = e.Item3;
-                    foreach (Indicator ind in Live()) Update(ind, 0);
-                }
-                else if (e.Item4.IsActive)
-                {
-                    e.Item4.BarsArray[e.Item2].CurrentBar = e.Item3;
-                    Update(e.Item4, e.Item2);
-                }
+                Account.OnBar(Instrument, Bars.At(e.Item3));
+                Bars.CurrentBar = e.Item3;
+                foreach (Indicator ind in Live()) Update(ind, 0);
+            }
+            else if (e.Item4.IsActive)
+            {
+                e.Item4.BarsArray[e.Item2].CurrentBar = e.Item3;
+                Update(e.Item4, e.Item2);
             }
         }
 
