@@ -49,7 +49,7 @@ namespace NinjaTrader.Hosting
         }
 
         /// <summary>SetDefaults and Configure; the bars each script asked for; DataLoaded and Historical.</summary>
-        public void Start()
+        private void Start()
         {
             var scripts = new List<NinjaScriptBase>(indicators);
             if (ChartStyle != null) scripts.Insert(0, ChartStyle);
@@ -73,7 +73,7 @@ namespace NinjaTrader.Hosting
 
         /// <summary>Calls OnBarUpdate once per closed bar of every series, in time order, the primary series first on equal times,
         /// up to the chart's last <paramref name="live"/> bars.</summary>
-        public void Feed(int live = 0)
+        private void Feed(int live)
         {
             var events = new List<Tuple<DateTime, int, int, Indicator>>();
             for (int i = 0; i < Bars.Count; i++) events.Add(Tuple.Create(Bars.GetTime(i), 0, i, (Indicator)null));
@@ -111,7 +111,7 @@ namespace NinjaTrader.Hosting
         }
 
         /// <summary>Realtime for every script still running, then the chart paints.</summary>
-        public void Finish()
+        private void Finish()
         {
             foreach (Indicator ind in Live()) Step(ind, State.Realtime);
             if (ChartControl != null) ChartControl.InvalidateVisual();
