@@ -68,7 +68,7 @@ namespace Taldeto.Tests
             Assert.Same(viaBare, TaldetoRecallChargeFeed.Get("CF 03-27 Globex"));
             Assert.Equal(0, viaSuffix.Charge);
             Assert.Equal(2, viaSuffix.Rung);
-            Assert.Equal(0f, viaSuffix.LaneFrac);
+            Assert.Equal(0.5f, viaSuffix.LaneFrac);
             Assert.Null(TaldetoRecallChargeFeed.Get("CH 03-27"));
             // A snapshot older than ten minutes counts as absent.
             viaSuffix.Stamp = System.DateTime.UtcNow.AddSeconds(-601);

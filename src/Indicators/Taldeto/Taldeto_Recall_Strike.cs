@@ -50,8 +50,8 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 
 	public static class TaldetoRecallChargeFeed
 	{
-		// Charge is clamped to [0,1]. Entries are keyed by instrument name.
-		// LaneFrac is always published as 0.
+		// Charge is clamped to [0,1] and LaneFrac to [0,0.72]. Entries are keyed by instrument name.
+		// The shortest overload publishes LaneFrac 0.
 		public static void Set(string instrument, double charge, int dir, bool inTrade)
 		{
 			Set(instrument, charge, dir, inTrade, 0f);
@@ -78,7 +78,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 			if (string.IsNullOrEmpty(instrument)) return;
 			if (laneFrac < 0f) laneFrac = 0f;
 			if (laneFrac > 0.72f) laneFrac = 0.72f; // never claims past 72% of the minute
-			var snap = new TaldetoRecallChargeSnap { Charge = charge < 0 ? 0 : (charge > 1 ? 1 : charge), Dir = dir, InTrade = inTrade, Stamp = DateTime.UtcNow, LaneFrac = 0f, Rung = rung, Anchor = anchor, Depth = depth, Distance = distance, Rsi = rsi };
+			var snap = new TaldetoRecallChargeSnap { Charge = charge < 0 ? 0 : (charge > 1 ? 1 : charge), Dir = dir, InTrade = inTrade, Stamp = DateTime.UtcNow, LaneFrac = laneFrac, Rung = rung, Anchor = anchor, Depth = depth, Distance = distance, Rsi = rsi };
 			// Both keys receive the same snapshot object, but the two writes are separate, so a
 			// concurrent Get may briefly see the new value under one name and the previous one
 			// under the other.
