@@ -148,7 +148,8 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 			{
 				Name = "Taldeto Strike - Recall (Arc)";
 				Description = "Taldeto Strike - Recall (Arc): the setup wave for Recall. Coil, lock and the rail live here. Price overlay keeps the hub and the take.";
-				Calculate = Calculate.OnEachTick;
+				// Closed bars only: the RSI calculator takes one step per RSI bar.
+				Calculate = Calculate.OnBarClose;
 				IsOverlay = false;
 				DisplayInDataBox = false;
 				DrawOnPricePanel = false;
