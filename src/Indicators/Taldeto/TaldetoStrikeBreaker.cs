@@ -288,10 +288,11 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
                 bool inside = zone != null;
                 bool struck = false;
                 int dir = 0;
-                // Tests the zone the previous bar coiled in, not this bar's zone, and only in the
-                // bias direction. Example: bias 1, MinTicksThrough 2, TickSize 0.25, Top 100
-                // strikes on any close at or above 100.5. With bias 0 nothing can strike.
-                if (wasInside && coilBlock != null && bias != 0 && !coilBlock.Spent)
+                // Tests the zone the previous bar coiled in, not this bar's zone, and only while
+                // the bias still stands on that zone's side, so a zone broken on this bar cannot
+                // strike against itself. Example: bias 1, MinTicksThrough 2, TickSize 0.25, Top
+                // 100 strikes on any close at or above 100.5. With bias 0 nothing can strike.
+                if (wasInside && coilBlock != null && bias == (coilBlock.IsBull ? 1 : -1) && !coilBlock.Spent)
                 {
                     double through = MinTicksThrough * TickSize;
                     if (bias > 0 && Close[0] >= coilBlock.Top + through) { struck = true; dir = 1; }
