@@ -748,8 +748,10 @@ namespace NinjaTrader.NinjaScript.Indicators
                 // Reads the volatile reference once so the whole render uses one snapshot even if
                 // a poll publishes mid-frame.
                 ZoneState st = state;
-                // Only a return value of 2 suppresses drawing; 0 and 1 both continue.
-                if (CheckScale(st) == 2) return;
+                // Only a return value of 2 suppresses drawing; 0 and 1 both continue, and 1 or a
+                // cached snapshot adds the Cached label.
+                int scale = CheckScale(st);
+                if (scale == 2) return;
 
                 // The band spans the full panel width.
                 float xL = ChartPanel.X;
@@ -776,7 +778,8 @@ namespace NinjaTrader.NinjaScript.Indicators
 
                         // quiet label chip, inset from the right edge
                         string lab = "BATTLE ZONE " + st.Low.ToString("0.##", CultureInfo.InvariantCulture)
-                                                    + "-" + st.High.ToString("0.##", CultureInfo.InvariantCulture);
+                                                    + "-" + st.High.ToString("0.##", CultureInfo.InvariantCulture)
+                                                    + (scale == 1 || st.Status == "Cached" ? "  CACHED" : "");
                         // Layout box of 640×20 px; the chip sits inside the band's top edge, inset
                         // 6 px from the right.
                         using (var lay = new TextLayout(Globals.DirectWriteFactory, lab, tfLabel, 640f, 20f))
