@@ -196,7 +196,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 		private int vpLosses;
 
 		/// <summary>
-		/// Direction of the last fire, used to choose the bar colour when the chart series reaches
+		/// Direction of the last fire, used to choose the bar colour when the chart series passes
 		/// pendingPaintBar.
 		/// </summary>
 		private int  pendingPaintDir;
@@ -256,7 +256,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 		private int vpEntryChartBar = -1;
 		private DateTime curSessionEnd = DateTime.MinValue;
 		/// <summary>
-		/// Chart bar index to recolour on its next chart-series update, or -1 for none.
+		/// Chart bar index to recolour at the next chart-series update, or -1 for none.
 		/// </summary>
 		private int pendingPaintBar = -1;
 		/// <summary>
@@ -522,12 +522,12 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 
 			PublishCharge();
 
-			// FireStrike records the chart bar index at the fire, and the colour is applied once
-			// the chart series processes that index.
-			if (pendingPaintBar == CurrentBar)
+			// FireStrike records the chart bar index at the fire, which the chart series has
+			// already processed, so the colour is applied one bar back on the next chart bar.
+			if (pendingPaintBar == CurrentBar - 1)
 			{
-				BarBrushes[0]           = pendingPaintDir > 0 ? System.Windows.Media.Brushes.Aqua : System.Windows.Media.Brushes.OrangeRed;
-				CandleOutlineBrushes[0] = System.Windows.Media.Brushes.White;
+				BarBrushes[1]           = pendingPaintDir > 0 ? System.Windows.Media.Brushes.Aqua : System.Windows.Media.Brushes.OrangeRed;
+				CandleOutlineBrushes[1] = System.Windows.Media.Brushes.White;
 			}
 
 			SnapPadFromAnchors();
