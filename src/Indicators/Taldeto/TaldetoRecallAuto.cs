@@ -3,10 +3,11 @@
  * instrument and quantity chosen in Chart Trader. The bracket comes either from an ATM template or
  * from a stop and target pair this code builds itself. Strikes arrive through the feed's static
  * Fired event and move to the chart dispatcher. There they pass the license check, the arm state,
- * a process-wide set of taken strikes and the side filter before Enter places the order. For
+ * the side filter and a process-wide set of taken strikes before Enter places the order. For
  * dollar and ATR brackets, Enter leaves pending state that TryFinishBracket turns into an OCO pair
- * once a position appears; OnBarUpdate polls it. A floating WPF card on the chart window arms the
- * layer, cycles settings and shows status, and a 400 ms timer keeps it current.
+ * once a position appears; OnBarUpdate and a 400 ms timer poll it on the chart dispatcher. A
+ * floating WPF card on the chart window arms the layer, cycles settings and shows status, and the
+ * timer keeps it current.
  */
 #region Using declarations
 using System;
@@ -92,8 +93,8 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
                 Name = "Taldeto Strike - Recall Auto";
                 Description = "Optional full-auto panel for Taldeto Strike - Recall. Bracket from ATM, dollars, "
                             + "or ATR. Size comes from Chart Trader. Not part of the default suite.";
-                // On bar close, OnBarUpdate runs once per finished bar, so fill polling happens at
-                // that cadence after the first attempt made inside Enter.
+                // On bar close, OnBarUpdate runs once per finished bar; the card's 400 ms timer
+                // polls for the fill between bars after the first attempt made inside Enter.
                 Calculate = Calculate.OnBarClose;
                 IsOverlay = true;
                 DisplayInDataBox = false;
@@ -166,8 +167,12 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
             if (!licenseOk) RefreshLicense();
             if (!licenseOk) return;
 
-            // Polls for the entry's fill while a dollar/ATR bracket is pending.
-            TryFinishBracket();
+            // Polls for the entry's fill while a dollar/ATR bracket is pending, on the chart's
+            // thread, where Enter and the timer also run and Chart Trader lives.
+            if (ChartControl != null)
+                ChartControl.Dispatcher.InvokeAsync(new Action(TryFinishBracket));
+            else
+                TryFinishBracket();
         }
 
         // Cached from the license check. The panel still shows, but strikes are ignored and
@@ -209,9 +214,9 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 
         /// <summary>
         /// The order of the gates matters. ATR and tick size are cached before the arm check, so
-        /// the SL/TP preview updates even while auto is off. The taken key is claimed before the
-        /// side filter, so a strike skipped for its side is also marked taken. Any exception is
-        /// shown on the panel and in the output window instead of propagating.
+        /// the SL/TP preview updates even while auto is off. The taken key is claimed after the
+        /// side filter, so a strike skipped for its side stays free for another panel. Any
+        /// exception is shown on the panel and in the output window instead of propagating.
         /// </summary>
         void HandleStrike(TaldetoRecallStrikeSnap snap)
         {
@@ -237,6 +242,11 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
                     return;
                 }
 
+                // The Sides filter works on the sign of Dir: a negative Dir is blocked under
+                // longs-only, and a positive Dir under shorts-only.
+                if (Direction == DirLongs && snap.Dir < 0) { Skip(snap, "shorts are off"); return; }
+                if (Direction == DirShorts && snap.Dir > 0) { Skip(snap, "longs are off"); return; }
+
                 // The key is the full name, a colon and the sequence; sequence 42 on this chart's
                 // contract gives "<full name>:42". TryAdd is atomic, so two instances racing on
                 // one strike cannot both pass.
@@ -246,11 +256,6 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
                     SetStatus("Strike already taken.", 2);
                     return;
                 }
-
-                // The Sides filter works on the sign of Dir: a negative Dir is blocked under
-                // longs-only, and a positive Dir under shorts-only.
-                if (Direction == DirLongs && snap.Dir < 0) { Skip(snap, "shorts are off"); return; }
-                if (Direction == DirShorts && snap.Dir > 0) { Skip(snap, "longs are off"); return; }
 
                 Enter(snap);
             }
@@ -397,7 +402,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
                 Print("Taldeto Strike - Recall Auto TAKE " + Side(snap.Dir) + " qty " + qty + " " + exec.FullName
                     + " SL " + slT + " TP " + tpT + " (" + src + ")  " + Reading(snap));
                 // Tries the bracket at once. If the fill already shows in Positions, the pair goes
-                // out now; otherwise OnBarUpdate keeps retrying.
+                // out now; otherwise the timer and OnBarUpdate keep retrying.
                 TryFinishBracket();
             }
 
@@ -503,10 +508,11 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
         // show up as a position, then submits the OCO pair; gives up after 12 seconds.
         void TryFinishBracket()
         {
-            // The timeout is checked only when this runs, at Enter or a bar close, so the actual
-            // give-up happens at the first call after 12 seconds. When it times out, no bracket is
-            // sent and pending is cleared. Each call resolves the execution instrument again from
-            // the current Chart Trader and micros setting before searching positions.
+            // The timeout is checked only when this runs, at Enter, a timer tick or a bar close,
+            // so the actual give-up happens at the first call after 12 seconds. When it times out,
+            // no bracket is sent and pending is cleared. Each call resolves the execution
+            // instrument again from the current Chart Trader and micros setting before searching
+            // positions.
             if (!pending) return;
             if ((DateTime.UtcNow - pendingUtc).TotalSeconds > 12)
             {
@@ -845,10 +851,11 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
                 FindTrader();
                 RefreshChrome();
 
-                // The timer refreshes the card every 400 ms. RefreshChrome calls FindTrader, so a
-                // Chart Trader opened later is picked up without re-arming.
+                // The timer refreshes the card and retries a pending bracket every 400 ms.
+                // RefreshChrome calls FindTrader, so a Chart Trader opened later is picked up
+                // without re-arming.
                 clock = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
-                clock.Tick += delegate { RefreshChrome(); };
+                clock.Tick += delegate { RefreshChrome(); TryFinishBracket(); };
                 clock.Start();
             }
             catch (Exception ex)

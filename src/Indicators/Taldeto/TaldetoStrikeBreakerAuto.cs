@@ -184,13 +184,19 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto {
 
         /// <summary>
         /// The ATR only moves forward while licensed; the bracket retry runs either way, so an
-        /// entry already sent can still be protected.
+        /// entry already sent can still be protected. The retry goes through the chart
+        /// dispatcher, where Enter and the timer also run it and Chart Trader lives.
         /// </summary>
         protected override void OnBarUpdate() {
             if (EnsureLicense()) {
                 UpdateAtr();
             }
-            TryFinishBracket();
+            if (ChartControl != null) {
+                ChartControl.Dispatcher.InvokeAsync(TryFinishBracket);
+            }
+            else {
+                TryFinishBracket();
+            }
         }
 
         /// <summary>
@@ -234,7 +240,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto {
         }
 
         /// <summary>
-        /// Checks run in this order: licence, armed, duplicate, side, pressure, tension. The first
+        /// Checks run in this order: licence, armed, side, pressure, tension, duplicate. The first
         /// check that fails sets a status and returns, so only a strike that passes all of them
         /// reaches Enter. Any exception from the checks or from Enter is shown as a fault status
         /// instead of escaping into the dispatcher.
@@ -248,16 +254,6 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto {
 
                 if (armed == false) {
                     SetStatus(((snap.Dir > 0) ? "Long" : "Short") + " Strike — auto is off.", 0);
-                    return;
-                }
-
-                // The stamp joins instrument and sequence number. Because taken is static, a
-                // second panel on the same instrument loses the TryAdd and skips, and a replayed
-                // strike skips too. The stamp is added before the side and filter checks, so a
-                // strike those checks reject still counts as taken.
-                var stamp = snap.FullName + ":" + snap.Seq;
-                if (!taken.TryAdd(stamp, 0)) {
-                    SetStatus("Strike already taken.", 2);
                     return;
                 }
 
@@ -302,6 +298,16 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto {
                             return;
                         }
                     }
+                }
+
+                // The stamp joins instrument and sequence number. Because taken is static, a
+                // second panel on the same instrument loses the TryAdd and skips, and a replayed
+                // strike skips too. The stamp is added after the side and filter checks, so a
+                // strike this panel rejects stays free for another panel.
+                var stamp = snap.FullName + ":" + snap.Seq;
+                if (!taken.TryAdd(stamp, 0)) {
+                    SetStatus("Strike already taken.", 2);
+                    return;
                 }
 
                 Enter(snap);
