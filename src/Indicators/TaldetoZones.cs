@@ -101,8 +101,8 @@ namespace NinjaTrader.NinjaScript.Indicators
         /// </summary>
         private int pollBusy;               // 0/1, interlocked
         /// <summary>
-        /// Written on each bar update and read by CheckScale and DrawPins; it stays 0 until the
-        /// first bar, which Ok() rejects.
+        /// Written on each bar update and read by CheckSpotCoherence and DrawPins; it stays 0 until the
+        /// first bar, which IsValidPrice() rejects.
         /// </summary>
         private double lastClose;           // chart spot (OnBarUpdate thread)
 
@@ -120,7 +120,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         private SharpDX.Direct2D1.Brush pinStickBrush;   // pin stick (#F5B700 @ 0.72)
         private SharpDX.Direct2D1.Brush pinSlipBrush;    // price-through pin (#D65C5C @ 0.7)
         private SharpDX.Direct2D1.Brush pinChipBrush;    // #060E16 @ 0.82
-        private SharpDX.Direct2D1.Brush pinTextBrush;    // #E8D6AA  (ZONE_TEXT)
+        private SharpDX.Direct2D1.Brush pinTextBrush;    // #E8D6AA
         /// <summary>
         /// Shared by the zone label and the pin labels.
         /// </summary>
@@ -335,7 +335,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     // Bodies are serialized with the shared JavaScriptSerializer, so a dictionary
                     // becomes a JSON object with its keys as given.
                     if (body != null)
-                        req.Content = new StringContent(Jn.Serialize(body), Encoding.UTF8, "application/json");
+                        req.Content = new StringContent(JsonNode.Serialize(body), Encoding.UTF8, "application/json");
                     // No Authorization header is sent for an empty token, which is how license and
                     // session calls go out.
                     if (!string.IsNullOrEmpty(token))
@@ -352,7 +352,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                         {
                             // A body that is not JSON leaves Payload null, which every caller
                             // treats as a failed call.
-                            try { res.Payload = Jn.Parse(txt); }
+                            try { res.Payload = JsonNode.Parse(txt); }
                             catch { /* raw text, non-JSON */ }
                         }
                     }
@@ -369,7 +369,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             // Reads "error" first and falls back to "message"; lower-casing lets callers match
             // with plain Contains.
             if (r == null || r.Payload == null) return "";
-            // Jn lookups on a missing key yield a null node whose AsString is null, so an absent
+            // JsonNode lookups on a missing key yield a null node whose AsString is null, so an absent
             // field falls through to the next choice.
             var err = r.Payload["error"].AsString() ?? r.Payload["message"].AsString() ?? "";
             return err.ToLowerInvariant();
@@ -569,7 +569,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         /// Returns NaN for a missing value; for an object it reads "price", then "value". For
         /// example {"price": 5012.5} gives 5012.5 and {"value": "5010"} gives 5010.
         /// </summary>
-        private static double Num(Jn t)
+        private static double Num(JsonNode t)
         {
             if (t == null || t.IsNull) return double.NaN;
             if (t.IsObject) { var v = Num(t["price"]); if (double.IsNaN(v)) v = Num(t["value"]); return v; }
@@ -579,46 +579,46 @@ namespace NinjaTrader.NinjaScript.Indicators
         /// <summary>
         /// Accepts only positive finite prices; zero, negatives, NaN and infinities are rejected.
         /// </summary>
-        private static bool Ok(double v)
+        private static bool IsValidPrice(double v)
         {
             return v > 0 && !double.IsNaN(v) && !double.IsInfinity(v);
         }
 
-        private static void BuildZone(ZoneState st, Jn payload)
+        private static void BuildZone(ZoneState st, JsonNode payload)
         {
             // display_levels is a flat projection of the levels.
-            Jn dl = payload["display_levels"].AsObj() ?? payload["snapshot"].AsObj();
+            JsonNode dl = payload["display_levels"].AsObj() ?? payload["snapshot"].AsObj();
             // Spot and Flip stay NaN when display_levels and snapshot are both absent, and a NaN
-            // spot makes CheckScale withhold drawing.
+            // spot makes CheckSpotCoherence withhold drawing.
             if (dl != null) { st.Spot = Num(dl["spot"]); st.Flip = Num(dl["gamma_flip"]); }
 
             // The battle zone.
-            Jn zones = payload["zones"].AsObj() ?? (dl == null ? null : dl["zones"].AsObj());
+            JsonNode zones = payload["zones"].AsObj() ?? (dl == null ? null : dl["zones"].AsObj());
             // Top-level "zones" wins; the copy nested in display_levels is used only when the
             // top-level one is missing.
-            Jn bz = zones == null ? null : zones["battle_zone"].AsObj();
+            JsonNode bz = zones == null ? null : zones["battle_zone"].AsObj();
             if (bz != null)
             {
                 // Edges may arrive in either order: low 5020 and high 5005 give Low 5005 and High
                 // 5020. Equal edges, within 1e-6, produce no zone.
                 double a = Num(bz["low"]), b = Num(bz["high"]);
-                if (Ok(a) && Ok(b) && Math.Abs(b - a) > 1e-6)
+                if (IsValidPrice(a) && IsValidPrice(b) && Math.Abs(b - a) > 1e-6)
                 { st.HasZone = true; st.Low = Math.Min(a, b); st.High = Math.Max(a, b); }
             }
 
             var pins = new List<double>();
-            Jn poi = payload["points_of_interest"].AsObj() ?? (dl == null ? null : dl["points_of_interest"].AsObj());
+            JsonNode poi = payload["points_of_interest"].AsObj() ?? (dl == null ? null : dl["points_of_interest"].AsObj());
             if (poi != null)
             {
                 // Only focus_1 to focus_3 are read; other keys are ignored.
                 for (int i = 1; i <= 3; i++)
                 {
-                    Jn f = poi["focus_" + i].AsObj();
+                    JsonNode f = poi["focus_" + i].AsObj();
                     if (f == null) continue;
                     // Prefers the "value" field; if that is missing or invalid, Num on the whole
                     // object tries "price" and then "value" again.
-                    double v = Num(f["value"]); if (!Ok(v)) v = Num(f);
-                    if (!Ok(v)) continue;
+                    double v = Num(f["value"]); if (!IsValidPrice(v)) v = Num(f);
+                    if (!IsValidPrice(v)) continue;
                     // Bounds are inclusive: with a zone of 5005–5020, a focus at 5020 is dropped
                     // and one at 5030 becomes a pin.
                     if (st.HasZone && v >= st.Low && v <= st.High) continue;   // inside the slab
@@ -668,11 +668,11 @@ namespace NinjaTrader.NinjaScript.Indicators
         }
 
         /// <summary>Returns 0 = paint, 1 = paint + cached label, 2 = withhold.</summary>
-        private int CheckScale(ZoneState st)
+        private int CheckSpotCoherence(ZoneState st)
         {
             // Withholds when either price is missing, which holds before the first bar and
             // whenever the payload had no usable spot.
-            if (!Ok(lastClose) || !Ok(st.Spot)) return 2;
+            if (!IsValidPrice(lastClose) || !IsValidPrice(st.Spot)) return 2;
             // With the default 2%, a spot of 5050 against a close of 5000 gives 0.01 and returns
             // 0. A spot of 5300 gives 0.06 and returns 1 in Dynamic mode, 2 in LockedAtOpen. A
             // spot of 5600 gives 0.12 and returns 2.
@@ -750,8 +750,8 @@ namespace NinjaTrader.NinjaScript.Indicators
                 ZoneState st = state;
                 // Only a return value of 2 suppresses drawing; 0 and 1 both continue, and 1 or a
                 // cached snapshot adds the Cached label.
-                int scale = CheckScale(st);
-                if (scale == 2) return;
+                int coherence = CheckSpotCoherence(st);
+                if (coherence == 2) return;
 
                 // The band spans the full panel width.
                 float xL = ChartPanel.X;
@@ -779,7 +779,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                         // quiet label chip, inset from the right edge
                         string lab = "BATTLE ZONE " + st.Low.ToString("0.##", CultureInfo.InvariantCulture)
                                                     + "-" + st.High.ToString("0.##", CultureInfo.InvariantCulture)
-                                                    + (scale == 1 || st.Status == "Cached" ? "  CACHED" : "");
+                                                    + (coherence == 1 || st.Status == "Cached" ? "  CACHED" : "");
                         // Layout box of 640×20 px; the chip sits inside the band's top edge, inset
                         // 6 px from the right.
                         using (var lay = new TextLayout(Globals.DirectWriteFactory, lab, tfLabel, 640f, 20f))
@@ -805,7 +805,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         {
             // Pins switch to the "run" style only when both the flip and the close are valid and
             // the close is below the flip.
-            bool through = Ok(st.Flip) && Ok(lastClose) && lastClose < st.Flip;
+            bool through = IsValidPrice(st.Flip) && IsValidPrice(lastClose) && lastClose < st.Flip;
             SharpDX.Direct2D1.Brush stick = through ? pinSlipBrush : pinStickBrush;
             SharpDX.Direct2D1.Brush ink   = through ? pinTextBrush : textBrush;
 
@@ -818,7 +818,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             for (int i = 0; i < st.Pins.Length; i++)
             {
                 double p = st.Pins[i];
-                if (!Ok(p)) continue;
+                if (!IsValidPrice(p)) continue;
                 float y = chartScale.GetYByValue(p);
                 // Pins more than 4 px beyond the panel are skipped, so off-screen levels draw no
                 // chip.
@@ -915,7 +915,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         public TaldetoZoneBasis Basis { get; set; }
 
         /// <summary>
-        /// CheckScale converts this percentage to a fraction and floors it at 0.0025.
+        /// CheckSpotCoherence converts this percentage to a fraction and floors it at 0.0025.
         /// </summary>
         [NinjaScriptProperty]
         [System.ComponentModel.DataAnnotations.Range(0.25, 10.0)]
@@ -936,7 +936,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         // ---------------------------------------------------------------
         // Minimal JSON node
         // ---------------------------------------------------------------
-        private sealed class Jn : IEnumerable<Jn>
+        private sealed class JsonNode : IEnumerable<JsonNode>
         {
             /// <summary>
             /// Shared static serializer; DeserializeObject yields dictionaries for JSON objects and
@@ -947,9 +947,9 @@ namespace NinjaTrader.NinjaScript.Indicators
 
             private readonly object v;
 
-            public Jn(object value) { v = value; }
+            public JsonNode(object value) { v = value; }
 
-            public static Jn Parse(string text) { return new Jn(Ser.DeserializeObject(text)); }
+            public static JsonNode Parse(string text) { return new JsonNode(Ser.DeserializeObject(text)); }
 
             public static string Serialize(object o) { return Ser.Serialize(o); }
 
@@ -961,27 +961,27 @@ namespace NinjaTrader.NinjaScript.Indicators
             /// A missing key or a non-object value returns a null node, so chained lookups such as
             /// payload["a"]["b"] do not throw on absent data.
             /// </summary>
-            public Jn this[string key]
+            public JsonNode this[string key]
             {
                 get
                 {
                     var d = v as IDictionary<string, object>;
                     object o;
-                    if (d != null && d.TryGetValue(key, out o)) return new Jn(o);
-                    return new Jn(null);
+                    if (d != null && d.TryGetValue(key, out o)) return new JsonNode(o);
+                    return new JsonNode(null);
                 }
             }
 
             /// <summary>
             /// Out-of-range indexes and non-arrays also return a null node.
             /// </summary>
-            public Jn this[int i]
+            public JsonNode this[int i]
             {
                 get
                 {
                     var l = v as IList;
-                    if (l != null && i >= 0 && i < l.Count) return new Jn(l[i]);
-                    return new Jn(null);
+                    if (l != null && i >= 0 && i < l.Count) return new JsonNode(l[i]);
+                    return new JsonNode(null);
                 }
             }
 
@@ -997,16 +997,16 @@ namespace NinjaTrader.NinjaScript.Indicators
             /// <summary>
             /// Returns null for non-objects so callers can chain fallbacks with the ?? operator.
             /// </summary>
-            public Jn AsObj() { return IsObject ? this : null; }
+            public JsonNode AsObj() { return IsObject ? this : null; }
 
             /// <summary>
             /// Enumerates array elements only; objects and scalars enumerate as empty.
             /// </summary>
-            public IEnumerator<Jn> GetEnumerator()
+            public IEnumerator<JsonNode> GetEnumerator()
             {
                 var l = v as IList;
                 if (l != null)
-                    for (int i = 0; i < l.Count; i++) yield return new Jn(l[i]);
+                    for (int i = 0; i < l.Count; i++) yield return new JsonNode(l[i]);
             }
 
             IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
@@ -1054,7 +1054,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         private class ApiResult
         {
             public int    Status;
-            public Jn     Payload;
+            public JsonNode Payload;
             /// <summary>
             /// Empty when a response arrived; otherwise "timeout" or the exception type name, which
             /// callers check before the status.
@@ -1077,7 +1077,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             public string   Error     = "";
             public string   Symbol    = "";
             /// <summary>
-            /// NaN until a payload supplies a spot, which keeps CheckScale returning 2.
+            /// NaN until a payload supplies a spot, which keeps CheckSpotCoherence returning 2.
             /// </summary>
             public double   Spot      = double.NaN;
             public double   Flip      = double.NaN;
