@@ -238,7 +238,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
                 // A strike seen while disarmed returns here and never enters the taken set.
                 if (!armed)
                 {
-                    SetStatus((snap.Dir > 0 ? "Long" : "Short") + " Strike — auto is off.", 0);
+                    SetStatus((snap.Dir > 0 ? "Long" : "Short") + " Strike — auto is off.", KindIdle);
                     return;
                 }
 
@@ -253,7 +253,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
                 string key = snap.FullName + ":" + snap.Seq;
                 if (!taken.TryAdd(key, 0))
                 {
-                    SetStatus("Strike already taken.", 2);
+                    SetStatus("Strike already taken.", KindSkip);
                     return;
                 }
 
@@ -261,7 +261,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
             }
             catch (Exception ex)
             {
-                SetStatus("Error: " + ex.Message, 3);
+                SetStatus("Error: " + ex.Message, KindFault);
                 Print("Taldeto Strike - Recall Auto: " + ex.Message);
             }
         }
@@ -288,7 +288,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
             FindTrader();
             if (chartTrader == null)
             {
-                SetStatus("Open Chart Trader, then re-arm.", 3);
+                SetStatus("Open Chart Trader, then re-arm.", KindFault);
                 Print("Taldeto Strike - Recall Auto: Chart Trader is not open.");
                 return;
             }
@@ -297,26 +297,26 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
             Instrument chartIns = chartTrader.Instrument;
             if (acct == null || chartIns == null)
             {
-                SetStatus("Pick an account in Chart Trader.", 3);
+                SetStatus("Pick an account in Chart Trader.", KindFault);
                 return;
             }
 
             // Never trade a different instrument than this chart is signalling on.
             if (Instrument != null && chartIns.FullName != Instrument.FullName)
             {
-                SetStatus("Chart Trader instrument does not match this chart.", 3);
+                SetStatus("Chart Trader instrument does not match this chart.", KindFault);
                 Print("Taldeto Strike - Recall Auto skip — instrument mismatch "
                     + chartIns.FullName + " vs " + Instrument.FullName);
                 return;
             }
 
             Instrument exec;
-            string ruleFault;
+            string fault;
             // With Use micros off, or for any master other than NQ, exec is simply chartIns.
-            if (!TryExecInstrument(chartIns, out exec, out ruleFault))
+            if (!TryExecInstrument(chartIns, out exec, out fault))
             {
-                SetStatus(ruleFault, 3);
-                Print("Taldeto Strike - Recall Auto: " + ruleFault);
+                SetStatus(fault, KindFault);
+                Print("Taldeto Strike - Recall Auto: " + fault);
                 return;
             }
 
@@ -324,7 +324,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
             // position blocks a new NQ-signalled entry, while an open NQ position does not.
             if (!IsFlat(acct, exec))
             {
-                SetStatus("Skip — already in a " + MasterName(exec) + " position.", 2);
+                SetStatus("Skip — already in a " + MasterName(exec) + " position.", KindSkip);
                 Print("Taldeto Strike - Recall Auto skip " + Side(snap.Dir) + " — already in " + exec.FullName + ".");
                 return;
             }
@@ -333,13 +333,13 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
             // A null template becomes empty text, and the check below treats empty text and "None"
             // alike as no selection.
             string atmName = atm != null ? (atm.Template ?? "") : "";
-            bool fullAtm = BracketSource == SrcAtm;
+            bool viaAtm = BracketSource == SrcAtm;
 
-            if (fullAtm)
+            if (viaAtm)
             {
                 if (string.IsNullOrWhiteSpace(atmName) || atmName == "None")
                 {
-                    SetStatus("Pick an ATM Strategy in Chart Trader.", 3);
+                    SetStatus("Pick an ATM Strategy in Chart Trader.", KindFault);
                     Print("Taldeto Strike - Recall Auto: no ATM selected.");
                     return;
                 }
@@ -355,13 +355,13 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
             if (qty < 1) qty = 1;
 
             int slT = 0, tpT = 0;
-            string src = string.Empty;
-            // Sizing runs only for the dollar and ATR sources. On failure src holds the reason,
+            string why = string.Empty;
+            // Sizing runs only for the dollar and ATR sources. On failure why holds the reason,
             // such as "no tick size" or "atr not ready".
-            if (!fullAtm && !ResolveBracket(snap, out slT, out tpT, out src))
+            if (!viaAtm && !ResolveBracket(snap, out slT, out tpT, out why))
             {
-                SetStatus("Skip — could not size the bracket (" + src + ").", 3);
-                Print("Taldeto Strike - Recall Auto: bracket unresolved — " + src + "  " + Reading(snap));
+                SetStatus("Skip — could not size the bracket (" + why + ").", KindFault);
+                Print("Taldeto Strike - Recall Auto: bracket unresolved — " + why + "  " + Reading(snap));
                 return;
             }
 
@@ -372,19 +372,19 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
             Order entry = acct.CreateOrder(exec, action, OrderType.Market, TimeInForce.Day,
                 qty, 0, 0, string.Empty, "Entry", null);
 
-            if (fullAtm)
+            if (viaAtm)
             {
                 // A null return means no ATM started. This method then returns without submitting
                 // the created order itself.
                 AtmStrategy placed = AtmStrategy.StartAtmStrategy(atmName, entry);
                 if (placed == null)
                 {
-                    SetStatus("ATM did not start. Check the Log tab.", 3);
+                    SetStatus("ATM did not start. Check the Log tab.", KindFault);
                     Print("Taldeto Strike - Recall Auto: StartAtmStrategy returned null for '" + atmName + "' on " + exec.FullName + ".");
                     return;
                 }
 
-                SetStatus("Took " + Side(snap.Dir) + "  " + qty + " " + MasterName(exec) + " via " + atmName, 1);
+                SetStatus("Took " + Side(snap.Dir) + "  " + qty + " " + MasterName(exec) + " via " + atmName, KindTake);
                 Print("Taldeto Strike - Recall Auto TAKE " + Side(snap.Dir) + " qty " + qty + " " + exec.FullName + " ATM '" + atmName + "'  " + Reading(snap));
             }
             else
@@ -398,9 +398,9 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
                 pendingStop = slT;
                 pendingTarget = tpT;
                 pendingUtc = DateTime.UtcNow;
-                SetStatus("Took " + Side(snap.Dir) + "  " + qty + " " + MasterName(exec) + "  SL " + slT + "  TP " + tpT, 1);
+                SetStatus("Took " + Side(snap.Dir) + "  " + qty + " " + MasterName(exec) + "  SL " + slT + "  TP " + tpT, KindTake);
                 Print("Taldeto Strike - Recall Auto TAKE " + Side(snap.Dir) + " qty " + qty + " " + exec.FullName
-                    + " SL " + slT + " TP " + tpT + " (" + src + ")  " + Reading(snap));
+                    + " SL " + slT + " TP " + tpT + " (" + why + ")  " + Reading(snap));
                 // Tries the bracket at once. If the fill already shows in Positions, the pair goes
                 // out now; otherwise the timer and OnBarUpdate keep retrying.
                 TryFinishBracket();
@@ -421,7 +421,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
             if (AutoMode != ModeSemi)
                 return;
             armed = false;
-            SetStatus("Took " + Side(dir) + " — semi auto off. Enable again.", 1);
+            SetStatus("Took " + Side(dir) + " — semi auto off. Enable again.", KindTake);
             Print("Taldeto Strike - Recall Auto SEMI disarm after TAKE " + Side(dir));
             RefreshChrome();
         }
@@ -517,7 +517,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
             if ((DateTime.UtcNow - pendingUtc).TotalSeconds > 12)
             {
                 pending = false;
-                SetStatus("Entry submitted — attach the bracket by hand if the fill is open.", 3);
+                SetStatus("Entry submitted — attach the bracket by hand if the fill is open.", KindFault);
                 Print("Taldeto Strike - Recall Auto: bracket timed out waiting for a fill.");
                 return;
             }
@@ -587,7 +587,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
         /// </summary>
         void Skip(TaldetoRecallStrikeSnap snap, string why)
         {
-            SetStatus("Skip — " + why + ".", 2);
+            SetStatus("Skip — " + why + ".", KindSkip);
             Print("Taldeto Strike - Recall Auto SKIP " + Side(snap.Dir) + "  " + why + "  " + Reading(snap));
             ShowLast("SKIP " + Side(snap.Dir) + "  " + why);
         }
@@ -702,9 +702,9 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
                 return chartIns.FullName + " (Use micros only maps NQ to MNQ)";
 
             Instrument exec;
-            string quiet;
-            if (!TryExecInstrument(chartIns, out exec, out quiet))
-                return quiet;
+            string fault;
+            if (!TryExecInstrument(chartIns, out exec, out fault))
+                return fault;
 
             return exec != null ? exec.FullName : chartIns.FullName;
         }
@@ -1259,7 +1259,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
             {
                 string dest = DescribeDest();
                 Print("Taldeto Strike - Recall Auto ARMED — will send " + dest);
-                SetStatus("Armed — will send " + dest + ".", 0);
+                SetStatus("Armed — will send " + dest + ".", KindIdle);
             }
         }
 
@@ -1277,7 +1277,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
             {
                 string dest = DescribeDest();
                 Print("Taldeto Strike - Recall Auto will send " + dest);
-                SetStatus("Armed — will send " + dest + ".", 0);
+                SetStatus("Armed — will send " + dest + ".", KindIdle);
             }
         }
 
@@ -1337,8 +1337,8 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
                 Instrument chartIns = chartTrader != null && chartTrader.Instrument != null
                     ? chartTrader.Instrument : Instrument;
                 Instrument exec;
-                string rule;
-                if (UseMicros && !TryExecInstrument(chartIns, out exec, out rule))
+                string fault;
+                if (UseMicros && !TryExecInstrument(chartIns, out exec, out fault))
                     qty = qty + " MNQ?";
                 else if (UseMicros && chartIns != null)
                 {
@@ -1348,7 +1348,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
                 }
             }
 
-            bool fullAtm = BracketSource == SrcAtm;
+            bool viaAtm = BracketSource == SrcAtm;
 
             if (modeBtn != null)
             {
@@ -1368,23 +1368,23 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
             if (dirBtn != null)
             {
                 dirBtn.Content = DirName[Direction];
-                bool side = Direction == DirBoth;
-                dirBtn.Foreground = !armed ? DimSoft : (side ? Cyan : Gold);
-                dirBtn.BorderBrush = !armed ? DimEdge : (side ? Cyan : Gold);
+                bool bothSides = Direction == DirBoth;
+                dirBtn.Foreground = !armed ? DimSoft : (bothSides ? Cyan : Gold);
+                dirBtn.BorderBrush = !armed ? DimEdge : (bothSides ? Cyan : Gold);
             }
 
             if (atmLine != null)
             {
-                atmLine.Text = fullAtm ? atmName : "not used";
+                atmLine.Text = viaAtm ? atmName : "not used";
                 // Gold warns that the ATM source is selected but no template is set or Chart
                 // Trader is not open; otherwise the line is dim, or softer when ATM is not used.
-                atmLine.Foreground = fullAtm && (atmName == "none selected" || atmName == "open Chart Trader")
-                    ? Gold : (fullAtm ? Dim : DimSoft);
+                atmLine.Foreground = viaAtm && (atmName == "none selected" || atmName == "open Chart Trader")
+                    ? Gold : (viaAtm ? Dim : DimSoft);
             }
 
             if (bkLine != null)
             {
-                if (fullAtm)
+                if (viaAtm)
                 {
                     bkLine.Text = "from ATM";
                     bkLine.Foreground = DimSoft;
