@@ -109,7 +109,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto {
         private bool licenseOk;
         private const string LicenseProduct = "taldeto-auto";
         /// <summary>
-        /// Named forms of the status kinds; calls elsewhere pass the same values as literals.
+        /// Named forms of the status kinds that SetStatus and KindBrush take.
         /// </summary>
         private const int KindIdle = 0;
         private const int KindTake = 1;
@@ -139,10 +139,10 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto {
                 PaintPriceMarkers = false;
                 IsAutoScale = false;
                 IsSuspendedWhileInactive = false;
-                AutoMode = 0;
-                Direction = 0;
+                AutoMode = ModeFull;
+                Direction = DirBoth;
                 // ATR plus pad plus pin is the default bracket source.
-                BracketSource = 2;
+                BracketSource = SrcAtr;
                 UseMicros = false;
                 StopDollars = 225.0;
                 TargetDollars = 200.0;
@@ -253,19 +253,19 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto {
                 }
 
                 if (armed == false) {
-                    SetStatus(((snap.Dir > 0) ? "Long" : "Short") + " Strike — auto is off.", 0);
+                    SetStatus(((snap.Dir > 0) ? "Long" : "Short") + " Strike — auto is off.", KindIdle);
                     return;
                 }
 
                 // Dir is signed: a positive value is long, a negative value is short.
                 if (Direction == TaldetoStrikeBreakerAuto.DirLongs && snap.Dir < 0) {
-                    SetStatus("Skip — shorts are off.", 2);
+                    SetStatus("Skip — shorts are off.", KindSkip);
                     Print("Taldeto Strike Breaker Auto skip SHORT — shorts are off.");
                     return;
                 }
 
                 if (Direction == TaldetoStrikeBreakerAuto.DirShorts && snap.Dir > 0) {
-                    SetStatus("Skip — longs are off.", 2);
+                    SetStatus("Skip — longs are off.", KindSkip);
                     Print("Taldeto Strike Breaker Auto skip LONG — longs are off.");
                     return;
                 }
@@ -276,7 +276,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto {
                     var needPress = pressBox.IsChecked == true;
                     // Any vote other than the strike's own Dir value fails, including zero.
                     if (needPress && snap.PressureVote != snap.Dir) {
-                        SetStatus("Skip — pressure does not agree.", 2);
+                        SetStatus("Skip — pressure does not agree.", KindSkip);
                         Print("Taldeto Strike Breaker Auto skip " + Side(snap.Dir) + " — pressure.");
                         return;
                     }
@@ -288,12 +288,12 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto {
                     var needTens = tensBox.IsChecked == true;
                     if (needTens) {
                         if (!snap.TensionReady) {
-                            SetStatus("Skip — tension still warming up.", 2);
+                            SetStatus("Skip — tension still warming up.", KindSkip);
                             Print("Taldeto Strike Breaker Auto skip " + Side(snap.Dir) + " — tension wait.");
                             return;
                         }
                         if (snap.TensionBlocks) {
-                            SetStatus("Skip — tension blocks this side.", 2);
+                            SetStatus("Skip — tension blocks this side.", KindSkip);
                             Print("Taldeto Strike Breaker Auto skip " + Side(snap.Dir) + " — tension.");
                             return;
                         }
@@ -306,14 +306,14 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto {
                 // strike this panel rejects stays free for another panel.
                 var stamp = snap.FullName + ":" + snap.Seq;
                 if (!taken.TryAdd(stamp, 0)) {
-                    SetStatus("Strike already taken.", 2);
+                    SetStatus("Strike already taken.", KindSkip);
                     return;
                 }
 
                 Enter(snap);
             }
             catch (Exception ex) {
-                SetStatus("Error: " + ex.Message, 3);
+                SetStatus("Error: " + ex.Message, KindFault);
                 Print("Taldeto Strike Breaker Auto: " + ex.Message);
             }
         }
@@ -332,7 +332,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto {
 
             FindTrader();
             if (chartTrader == null) {
-                SetStatus("Open Chart Trader, then re-arm.", 3);
+                SetStatus("Open Chart Trader, then re-arm.", KindFault);
                 Print("Taldeto Strike Breaker Auto: Chart Trader is not open.");
                 return;
             }
@@ -340,14 +340,14 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto {
             var acct = chartTrader.Account;
             var ins = chartTrader.Instrument;
             if (acct == null || ins == null) {
-                SetStatus("Pick an account in Chart Trader.", 3);
+                SetStatus("Pick an account in Chart Trader.", KindFault);
                 return;
             }
 
             // Chart Trader can point at a different instrument than the chart, and the strike was
             // matched against the chart, so a mismatch stops here.
             if (Instrument != null && ins.FullName != Instrument.FullName) {
-                SetStatus("Chart Trader instrument does not match this chart.", 3);
+                SetStatus("Chart Trader instrument does not match this chart.", KindFault);
                 Print("Taldeto Strike Breaker Auto skip — instrument mismatch " + ins.FullName + " vs " + Instrument.FullName);
                 return;
             }
@@ -355,7 +355,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto {
             Instrument execIns;
             string execFault;
             if (!TryExecInstrument(ins, out execIns, out execFault)) {
-                SetStatus(execFault, 3);
+                SetStatus(execFault, KindFault);
                 Print("Taldeto Strike Breaker Auto: " + execFault);
                 return;
             }
@@ -363,7 +363,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto {
             // Flatness is checked on the execution contract, so with micros on, an open MNQ
             // position blocks a new entry from an NQ signal.
             if (!IsFlat(acct, execIns)) {
-                SetStatus("Skip — already in a " + MasterName(execIns) + " position.", 2);
+                SetStatus("Skip — already in a " + MasterName(execIns) + " position.", KindSkip);
                 Print("Taldeto Strike Breaker Auto skip " + Side(snap.Dir) + " — already in " + execIns.FullName + ".");
                 return;
             }
@@ -374,7 +374,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto {
             if (viaAtm) {
                 // A template named "None" is treated the same as an empty name.
                 if (string.IsNullOrWhiteSpace(atmName) || atmName == "None") {
-                    SetStatus("Pick an ATM Strategy in Chart Trader.", 3);
+                    SetStatus("Pick an ATM Strategy in Chart Trader.", KindFault);
                     Print("Taldeto Strike Breaker Auto: no ATM selected.");
                     return;
                 }
@@ -398,7 +398,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto {
                 // With an ATM the template owns the exits, so ticks are sized here only for the
                 // dollar and ATR sources; a sizing failure stops before any order is created.
                 if (!ResolveBracket(snap, out slTicks, out tpTicks, out bkWhy)) {
-                    SetStatus("Skip — could not size the bracket (" + bkWhy + ").", 3);
+                    SetStatus("Skip — could not size the bracket (" + bkWhy + ").", KindFault);
                     return;
                 }
             }
@@ -412,12 +412,12 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto {
                 // StartAtmStrategy receives the order unsubmitted and submits it itself; a null id
                 // means the ATM did not start.
                 if (AtmStrategy.StartAtmStrategy(atmName, order) == null) {
-                    SetStatus("ATM did not start. Check the Log tab.", 3);
+                    SetStatus("ATM did not start. Check the Log tab.", KindFault);
                     Print("Taldeto Strike Breaker Auto: StartAtmStrategy returned null for '" + atmName + "' on " + execIns.FullName + ".");
                     return;
                 }
 
-                SetStatus("Took " + Side(snap.Dir) + "  " + qty + " " + MasterName(execIns) + " via " + atmName, 1);
+                SetStatus("Took " + Side(snap.Dir) + "  " + qty + " " + MasterName(execIns) + " via " + atmName, KindTake);
                 Print("Taldeto Strike Breaker Auto TAKE " + Side(snap.Dir) + " qty " + qty + " " + execIns.FullName + " ATM '" + atmName + "' @ " + snap.Px);
                 // The last-take line shows the side and the name of the current Direction filter.
                 if (lastLine != null) {
@@ -436,7 +436,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto {
             pendingTarget = tpTicks;
             pendingUtc = DateTime.UtcNow;
 
-            SetStatus("Took " + Side(snap.Dir) + "  " + qty + " " + MasterName(execIns) + "  SL " + slTicks + "  TP " + tpTicks, 1);
+            SetStatus("Took " + Side(snap.Dir) + "  " + qty + " " + MasterName(execIns) + "  SL " + slTicks + "  TP " + tpTicks, KindTake);
             Print("Taldeto Strike Breaker Auto TAKE " + Side(snap.Dir) + " qty " + qty + " " + execIns.FullName + " SL " + slTicks + " TP " + tpTicks + " (" + bkWhy + ") @ " + snap.Px);
             if (lastLine != null) {
                 lastLine.Text = "TAKE " + Side(snap.Dir) + "  " + DirName[Direction].ToLowerInvariant();
@@ -457,7 +457,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto {
             }
 
             armed = false;
-            SetStatus("Took " + Side(dir) + " — semi auto off. Enable again.", 1);
+            SetStatus("Took " + Side(dir) + " — semi auto off. Enable again.", KindTake);
             Print("Taldeto Strike Breaker Auto SEMI disarm after TAKE " + Side(dir));
             RefreshChrome();
         }
@@ -629,7 +629,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto {
             // An entry inside the zone caps the target at max(36, ATR ticks) and adds "+zone",
             // whether or not a pin was used; in the example 60 becomes 40.
             if (zone != null && zone.HasZone && zone.Contains(entry)) {
-                target = Math.Min(target, Math.Max(36, (int)Math.Round(atrTicks * 1.0)));
+                target = Math.Min(target, Math.Max(36, atrTicks));
                 book.TargetWhy = book.TargetWhy + "+zone";
             }
 
@@ -672,7 +672,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto {
             // status asks the user to attach one by hand.
             if ((DateTime.UtcNow - pendingUtc).TotalSeconds > 12.0) {
                 pending = false;
-                SetStatus("Entry submitted — attach the bracket if the fill is open.", 3);
+                SetStatus("Entry submitted — attach the bracket if the fill is open.", KindFault);
                 return;
             }
 
@@ -1304,7 +1304,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto {
 
             var dest = DescribeDest();
             Print("Taldeto Strike Breaker Auto ARMED — will send " + dest);
-            SetStatus("Armed — will send " + dest + ".", 0);
+            SetStatus("Armed — will send " + dest + ".", KindIdle);
         }
 
         /// <summary>
@@ -1322,7 +1322,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto {
 
             var dest = DescribeDest();
             Print("Taldeto Strike Breaker Auto will send " + dest);
-            SetStatus("Armed — will send " + dest + ".", 0);
+            SetStatus("Armed — will send " + dest + ".", KindIdle);
         }
 
         /// <summary>
@@ -1336,7 +1336,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto {
                 SetStatus("Unlicensed — Tools → Taldeto License Manager.", 3);
             }
             else if (lastKind == 3 && lastStatus != null && lastStatus.StartsWith("Unlicensed", StringComparison.Ordinal)) {
-                SetStatus("Waiting for a Strike.", 0);
+                SetStatus("Waiting for a Strike.", KindIdle);
             }
             if (titleState != null) {
                 if (!licenseOk) {
@@ -1376,23 +1376,23 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto {
                 qtyText = (q < 1) ? "—" : q.ToString();
             }
             if (qtyText != "—") {
-                var master = (chartTrader != null && chartTrader.Instrument != null) ? chartTrader.Instrument : Instrument;
+                var chartIns = (chartTrader != null && chartTrader.Instrument != null) ? chartTrader.Instrument : Instrument;
                 Instrument exec;
                 string fault;
                 // " MNQ?" means the micro contract could not be found; the quantity line turns
                 // gold for it further down.
-                if (UseMicros && !TryExecInstrument(master, out exec, out fault)) {
+                if (UseMicros && !TryExecInstrument(chartIns, out exec, out fault)) {
                     qtyText = qtyText + " MNQ?";
                 }
-                else if (UseMicros && master != null) {
-                    var mn = MasterName(master);
+                else if (UseMicros && chartIns != null) {
+                    var mn = MasterName(chartIns);
                     if (mn == "NQ" || mn == "MNQ") {
                         qtyText = qtyText + " MNQ";
                     }
                 }
             }
 
-            var byAtm = BracketSource == TaldetoStrikeBreakerAuto.SrcAtm;
+            var viaAtm = BracketSource == TaldetoStrikeBreakerAuto.SrcAtm;
             if (modeBtn != null) {
                 modeBtn.Content = ModeName[AutoMode];
                 var mf = AutoMode == TaldetoStrikeBreakerAuto.ModeFull;
@@ -1411,11 +1411,11 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto {
                 dirBtn.BorderBrush = armed ? (both ? Cyan : Gold) : DimEdge;
             }
             if (atmLine != null) {
-                atmLine.Text = byAtm ? atmText : "not used";
-                atmLine.Foreground = byAtm && (atmText == "none selected" || atmText == "open Chart Trader") ? Gold : byAtm ? Dim : DimSoft;
+                atmLine.Text = viaAtm ? atmText : "not used";
+                atmLine.Foreground = viaAtm && (atmText == "none selected" || atmText == "open Chart Trader") ? Gold : viaAtm ? Dim : DimSoft;
             }
             if (bkLine != null) {
-                if (byAtm) {
+                if (viaAtm) {
                     bkLine.Text = "from ATM";
                     bkLine.Foreground = DimSoft;
                 }
@@ -1462,13 +1462,13 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto {
         /// Maps status kinds to colours: 1 cyan, 2 gold, 3 red, anything else dim.
         /// </summary>
         static SolidColorBrush KindBrush(int kind) {
-            if (kind == 1) {
+            if (kind == KindTake) {
                 return Cyan;
             }
-            if (kind == 2) {
+            if (kind == KindSkip) {
                 return Gold;
             }
-            if (kind == 3) {
+            if (kind == KindFault) {
                 return Red;
             }
             return Dim;
