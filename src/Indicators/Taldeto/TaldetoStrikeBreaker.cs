@@ -62,7 +62,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
         /// 1 once it was the lowest. A new swing level is captured only on the change into that
         /// state.
         /// </summary>
-        private int os = -1;
+        private int swingSide = -1;
         /// <summary>
         /// NaN until the first swing of each side is seen; the take-out tests in UpdateStructure
         /// skip NaN levels.
@@ -187,7 +187,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
                 // All working state lives in fields, so it is cleared here; re-applying or
                 // reloading the indicator then starts from empty lists and a flat bias.
                 bullBlocks.Clear(); bearBlocks.Clear(); strikes.Clear();
-                os = -1; swingHigh = double.NaN; swingLow = double.NaN; swingHighTaken = false; swingLowTaken = false;
+                swingSide = -1; swingHigh = double.NaN; swingLow = double.NaN; swingHighTaken = false; swingLowTaken = false;
                 tagSeq = 0; bias = 0; coilBlock = null; wasInside = false; lastCoilTag = string.Empty; chargeBars = 0;
                 printedReady = false; padLive = false;
                 dots.Clear(); pressEma = 0; pressSeeded = false;
@@ -428,17 +428,17 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
             int n = CurrentBar;
             double hh = High[0], ll = Low[0];
             for (int i = 1; i < SwingLookback; i++) { if (High[i] > hh) hh = High[i]; if (Low[i] < ll) ll = Low[i]; }
-            int prev = os;
-            // The high test wins when one bar is both the highest and the lowest, and os keeps its
+            int prev = swingSide;
+            // The high test wins when one bar is both the highest and the lowest, and swingSide keeps its
             // old value when neither holds.
-            if (High[SwingLookback] > hh) os = 0; else if (Low[SwingLookback] < ll) os = 1;
+            if (High[SwingLookback] > hh) swingSide = 0; else if (Low[SwingLookback] < ll) swingSide = 1;
             // Capturing only on the change of state means repeated confirmations of the same side
             // don't move the level.
-            if (os == 0 && prev != 0)
+            if (swingSide == 0 && prev != 0)
             {
                 swingHigh = High[SwingLookback]; swingHighBar = n - SwingLookback; swingHighTaken = false;
             }
-            if (os == 1 && prev != 1)
+            if (swingSide == 1 && prev != 1)
             {
                 swingLow = Low[SwingLookback]; swingLowBar = n - SwingLookback; swingLowTaken = false;
             }
@@ -705,9 +705,9 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
                 // stay visible.
                 RenderTarget.FillRectangle(new RectangleF(x - wickW * 0.5f, Math.Min(yH, yL), wickW, Math.Max(1, Math.Abs(yL - yH))), oln ?? B(wick));
                 float top = Math.Min(yO, yC), bh = Math.Max(2, Math.Abs(yC - yO));
-                var body2 = new RectangleF(x - hw, top, bw, bh);
-                RenderTarget.FillRectangle(body2, ol ?? B(body));
-                RenderTarget.DrawRectangle(body2, oln ?? B(wick), 1.1f);
+                var bodyRect = new RectangleF(x - hw, top, bw, bh);
+                RenderTarget.FillRectangle(bodyRect, ol ?? B(body));
+                RenderTarget.DrawRectangle(bodyRect, oln ?? B(wick), 1.1f);
             }
         }
 
@@ -742,13 +742,12 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 
             // Eight bands fade away from the strike edge: bull pads are brightest at the top, bear
             // pads at the bottom.
-            float steps = h / 8f;
-            bool hot = padIsBull;
+            float bandH = h / 8f;
             for (int s = 0; s < 8; s++)
             {
                 float f = 1.0f - s / 8f;
-                float y = hot ? yT + s * steps : yB - (s + 1) * steps;
-                Fill(x, y, w, steps + 0.6f, PadCol(bright * f));
+                float y = padIsBull ? yT + s * bandH : yB - (s + 1) * bandH;
+                Fill(x, y, w, bandH + 0.6f, PadCol(bright * f));
             }
             Frame(x, yT, w, h, PadCol(0.5f), 1.2f);
 
@@ -769,15 +768,15 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
             if (padCoiled)
             {
                 // Pips and charge label sit just inside the strike-edge side of the pad.
-                float px = x + 10, py = hot ? yT + 8 : yB - 14;
+                float px = x + 10, py = padIsBull ? yT + 8 : yB - 14;
                 PipRow(px, py, padCharge, 15, 6);
                 string lab = padCharge >= ChargeMax ? "ARMED" : "CHARGE " + padCharge + "/" + ChargeMax;
-                Txt(lab, px, hot ? py + 10 : py - 18, 13, padCharge >= ChargeMax ? HotCol(1f) : PadCol(1f), 0, true);
+                Txt(lab, px, padIsBull ? py + 10 : py - 18, 13, padCharge >= ChargeMax ? HotCol(1f) : PadCol(1f), 0, true);
             }
             else
             {
                 string lab = padNear ? "APPROACH" : "STANDBY";
-                Txt(lab, x + 8, hot ? yT + 6 : yB - 20, 12, PadCol(0.95f), 0, true);
+                Txt(lab, x + 8, padIsBull ? yT + 6 : yB - 20, 12, PadCol(0.95f), 0, true);
             }
             // The edge price is right-aligned at the panel edge, just above the edge line.
             Txt(padEdge.ToString("0.##"), panR - 6, ey - 17, 13, PadCol(1f), 2, true);
@@ -786,9 +785,9 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
             // Price above the edge draws a down arrow above the line.
             if (!padCoiled && padNear)
             {
-                float axb = panR - 46;
+                float arrowX = panR - 46;
                 bool above = cs.GetYByValue(lastPx) < ey;
-                Arrow(axb, above ? ey - 11 : ey + 11, 7, !above, PadCol(1f));
+                Arrow(arrowX, above ? ey - 11 : ey + 11, 7, !above, PadCol(1f));
             }
         }
 
@@ -872,9 +871,9 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
                 float cy = up ? bodyY - 64 : bodyY + 42;
                 if (cy < topY + 4) cy = topY + 4;
                 if (cy > botY - 26) cy = botY - 26;
-                var fgC = lit; float pillW = 96;
-                Round(x - pillW * 0.5f, cy, pillW, 22, InkCol(0.88f), fgC, 1.6f);
-                Txt("STRIKE", x - 10, cy + 3, 14, fgC, 1, false);
+                float pillW = 96;
+                Round(x - pillW * 0.5f, cy, pillW, 22, InkCol(0.88f), lit, 1.6f);
+                Txt("STRIKE", x - 10, cy + 3, 14, lit, 1, false);
                 // Power text is white only for full-charge strikes that aren't blocked.
                 Txt("x" + s.Power, x + 33, cy + 4, 12, s.Blocked ? DimCol(0.8f) : (s.Power >= ChargeMax ? HotCol(1f) : DimCol(1f)), 1, false);
                 if (s.Blocked) Txt("EXHAUSTED", x, cy + 23, 10, WaitCol(0.95f), 1, true);
@@ -984,12 +983,12 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
         }
 
         // Honest tally across the recent tape.
-        private int PressureGreen(int show)
+        private int PressureGreen(int count)
         {
-            // Counts positive dots among the last show entries; indices before the start of the
+            // Counts positive dots among the last count entries; indices before the start of the
             // tape are skipped.
             int n = 0;
-            for (int i = dots.Count - show; i < dots.Count; i++)
+            for (int i = dots.Count - count; i < dots.Count; i++)
                 if (i >= 0 && dots[i] > 0) n++;
             return n;
         }
@@ -1062,7 +1061,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
         private void RenderTensionStrip(ChartControl cc)
         {
             if (!StripLive()) return;
-            float bx = StripBottom();
+            float bottomY = StripBottom();
             float topY = StripTopY();
             // Skipped when the strip would reach above the panel top, and also when less than 14
             // px remains for columns.
@@ -1072,8 +1071,8 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
             float w = ChartPanel.W;
             float gap = 3;
             float lane = ShowPressureLane ? PressureLaneHeight : 0;
-            float tensBottom = bx - lane;
-            float usH = (ShowPressureLane ? tensBottom - gap : bx) - topY;
+            float tensBottom = bottomY - lane;
+            float usH = (ShowPressureLane ? tensBottom - gap : bottomY) - topY;
             if (usH < 14) return;
             float mid = topY + usH * 0.5f;
             float halfRoom = usH * 0.5f - 3;
@@ -1085,9 +1084,9 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
             // Backdrop, rail markers at three quarters of the room, midline.
             Fill(ChartPanel.X, topY, w, stH, InkCol(0.52f));
             Fill(ChartPanel.X, topY, w, 1, DimCol(0.20f));
-            float fuel = halfRoom * 0.75f;
-            Fill(ChartPanel.X, mid - fuel, w, 1.0f, WaitCol(0.22f));
-            Fill(ChartPanel.X, mid + fuel, w, 1.0f, WaitCol(0.22f));
+            float railOffset = halfRoom * 0.75f;
+            Fill(ChartPanel.X, mid - railOffset, w, 1.0f, WaitCol(0.22f));
+            Fill(ChartPanel.X, mid + railOffset, w, 1.0f, WaitCol(0.22f));
             Fill(ChartPanel.X, mid - 0.6f, w, 1.2f, DimCol(0.8f));
 
             int i0 = ChartBars.FromIndex, i1 = ChartBars.ToIndex;
@@ -1163,8 +1162,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
             bool lit = dir != 0 && score >= scoreMax;
             // Amber marks a tension block and dim grey marks any other shortfall.
             Color4 col = lit ? (dir > 0 ? LongCol(1) : ShortCol(1)) : (blocked ? WaitCol(1) : DimCol(1));
-            float rowsH = ShowTension ? 148 : 128;
-            float panelH = rowsH;
+            float panelH = ShowTension ? 148 : 128;
             // Just above the strip.
             float y = StripLive() ? StripTopY() - 8 - panelH : ChartPanel.Y + ChartPanel.H - 26 - panelH;
             if (y < ChartPanel.Y + 4) y = ChartPanel.Y + 4;
@@ -1215,14 +1213,14 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
             Fill(x0, sy, tw, 1, DimCol(0.22f));
             float py = y + panelH - 22;
             PipRow(x0, py, padLive && padCoiled ? padCharge : 0, 18, 7);
-            string cl = !padLive ? "NO PAD" : padCoiled ? (padCharge >= ChargeMax ? "ARMED" : "COILING") : padNear ? "APPROACH" : "STANDBY";
-            string sTxt = cl;
+            string padState = !padLive ? "NO PAD" : padCoiled ? (padCharge >= ChargeMax ? "ARMED" : "COILING") : padNear ? "APPROACH" : "STANDBY";
+            string sTxt = padState;
             if (padLive && TickSize > 0)
             {
                 // Distance from the last close to the strike edge in whole ticks, rounded.
                 // Example: edge 100.00, close 99.25, tick 0.25 gives "3 ticks".
                 int ticks = (int)Math.Round(Math.Abs(lastPx - padEdge) / TickSize);
-                sTxt = cl + "  " + ticks + (ticks == 1 ? " tick" : " ticks");
+                sTxt = padState + "  " + ticks + (ticks == 1 ? " tick" : " ticks");
             }
             Txt(sTxt, x1, py - 3, 12, padLive ? PadCol(1f) : DimCol(1f), 2, false);
         }
