@@ -78,17 +78,17 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 		public int AnchorMaxAgePrimaryBars { get; set; }
 
 		/// <summary>
-		/// Built in DataLoaded; the shown code tests only whether it is set, while every RSI value
-		/// it uses comes from rsiHist.
+		/// Built in DataLoaded; the code tests only whether it is set, while every RSI value it
+		/// uses comes from rsiHist.
 		/// </summary>
-		private RSI rsi5;
+		private RSI rsi;
 		private TaldetoRecallRsi rsiCalc;
 		/// <summary>
 		/// Indices into BarsArray, assigned in DataLoaded; when only one series exists both are 0.
 		/// </summary>
 		private int primaryIdx;
 		private int rsiIdx;
-		private bool arcClock;
+		private bool chartIsRsiSeries;
 
 		/// <summary>
 		/// One RSI value per absolute RSI-series bar index; slots not yet written hold NaN.
@@ -182,10 +182,10 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 				// series and only a 1-second series is added. Otherwise a series at
 				// RsiSeriesSeconds is added, for example a 1-minute chart with the default 5 gets
 				// a 5-second series.
-				arcClock = (BarsPeriod != null
+				chartIsRsiSeries = (BarsPeriod != null
 					&& BarsPeriod.BarsPeriodType == BarsPeriodType.Second
 					&& BarsPeriod.Value == Math.Max(1, RsiSeriesSeconds));
-				if (arcClock)
+				if (chartIsRsiSeries)
 					AddDataSeries(BarsPeriodType.Second, 1);
 				else if (RsiSeriesSeconds != BarsPeriod.Value || BarsPeriod.BarsPeriodType != BarsPeriodType.Second)
 					AddDataSeries(BarsPeriodType.Second, Math.Max(1, RsiSeriesSeconds));
@@ -195,7 +195,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 				// Maps roles to series: in the first case the chart (0) carries RSI and the
 				// 1-second series (1) carries pivots; in the other the chart carries pivots and
 				// the added series carries RSI.
-				if (arcClock && BarsArray.Length > 1)
+				if (chartIsRsiSeries && BarsArray.Length > 1)
 				{
 					rsiIdx = 0;
 					primaryIdx = 1;
@@ -205,7 +205,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 					primaryIdx = 0;
 					rsiIdx = BarsArray.Length > 1 ? 1 : 0;
 				}
-				rsi5 = RSI(Closes[rsiIdx], RsiLength, Math.Max(1, RsiSmoothLength));
+				rsi = RSI(Closes[rsiIdx], RsiLength, Math.Max(1, RsiSmoothLength));
 				rsiHist.Clear();
 				rsiCalc = new TaldetoRecallRsi(Math.Max(1, RsiLength));
 				hitBars.Clear(); hitDirs.Clear();
@@ -375,7 +375,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 
 		private bool HasEnoughData()
 		{
-			if (rsi5 == null || BarsArray.Length == 0 || primaryIdx < 0 || rsiIdx < 0)
+			if (rsi == null || BarsArray.Length == 0 || primaryIdx < 0 || rsiIdx < 0)
 				return false;
 			// With the defaults, lookback 45 gives 95, raised to the floor of 100 primary bars;
 			// length 14 needs 19 RSI bars.
@@ -468,7 +468,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 		/// </summary>
 		private void UpdateDeparture()
 		{
-			if (rsi5 == null || CurrentBars[rsiIdx] < 1)
+			if (rsi == null || CurrentBars[rsiIdx] < 1)
 				return;
 
 			if (!double.IsNaN(peakAnchor) && !peakUsed)
@@ -604,7 +604,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 				return false;
 			if (CurrentBars[primaryIdx] - peakAnchorPrimaryBar > AnchorMaxAgePrimaryBars)
 				return true;
-			if (peakDeparted && rsi5 != null && CurrentBars[rsiIdx] >= 1
+			if (peakDeparted && rsi != null && CurrentBars[rsiIdx] >= 1
 				&& (peakAnchor - TouchTolerance - RsiAgo(0)) <= MinDepartureRsi)
 				return false;
 			return true;
@@ -622,7 +622,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 				return false;
 			if (CurrentBars[primaryIdx] - valleyAnchorPrimaryBar > AnchorMaxAgePrimaryBars)
 				return true;
-			if (valleyDeparted && rsi5 != null && CurrentBars[rsiIdx] >= 1
+			if (valleyDeparted && rsi != null && CurrentBars[rsiIdx] >= 1
 				&& (RsiAgo(0) - (valleyAnchor + TouchTolerance)) <= MinDepartureRsi)
 				return false;
 			return true;
@@ -676,7 +676,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 		/// </summary>
 		private double DistanceFor(bool peak)
 		{
-			if (rsi5 == null || rsiIdx < 0 || CurrentBars[rsiIdx] < 1)
+			if (rsi == null || rsiIdx < 0 || CurrentBars[rsiIdx] < 1)
 				return double.NaN;
 			double now = RsiAgo(0);
 			if (!peak)
@@ -953,9 +953,8 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 			double dist;
 			ReadSetup(out dir, out live, out inTrade, out anchor, out fire, out rung, out dist);
 
-			int tone = dir;
 			SharpDX.Color4 hot = inTrade
-				? (tone > 0 ? LongCol(1f) : ShortCol(1f))
+				? (dir > 0 ? LongCol(1f) : ShortCol(1f))
 				: (live ? (dir > 0 ? LongCol(1f) : ShortCol(1f)) : DimCol(1f));
 
 			// The departure level for a short anchor of 70 with departure 5.5 is 64.5. It is drawn
@@ -987,8 +986,8 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 
 				if (rung == Rung.Anchor)
 				{
-					float yBody = ScaleY(chartScale, departPlot);
-					Dash(left, yBody, left + w, yBody, new SharpDX.Color4(hot.Red, hot.Green, hot.Blue, 0.28f), 1.1f);
+					float yDepart = ScaleY(chartScale, departPlot);
+					Dash(left, yDepart, left + w, yDepart, new SharpDX.Color4(hot.Red, hot.Green, hot.Blue, 0.28f), 1.1f);
 				}
 			}
 
@@ -1007,7 +1006,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 				double v;
 				if (!TryRsi(i, out v))
 					continue;
-				pathX.Add((float)chartControl.GetXByBarIndex(ChartBars, i));
+				pathX.Add(chartControl.GetXByBarIndex(ChartBars, i));
 				pathY.Add(ScaleY(chartScale, v));
 				pathV.Add(v);
 				pathBar.Add(i);
@@ -1015,14 +1014,14 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 			int n = pathX.Count;
 
 			SharpDX.Color4 arcLine = live || inTrade ? hot : C(26, 178, 214, 1f);
-			SharpDX.Color4 arcPeak = Mix(arcLine, HotCol(1f), 0.55f);
+			SharpDX.Color4 arcCore = Mix(arcLine, HotCol(1f), 0.55f);
 			// Each segment is drawn three times, wide and faint, then medium, then thin, for a
 			// glow effect.
 			for (int i = 1; i < n; i++)
 			{
 				Seg(pathX[i - 1], pathY[i - 1], pathX[i], pathY[i], new SharpDX.Color4(arcLine.Red, arcLine.Green, arcLine.Blue, 0.16f), 7.5f);
 				Seg(pathX[i - 1], pathY[i - 1], pathX[i], pathY[i], new SharpDX.Color4(arcLine.Red, arcLine.Green, arcLine.Blue, 0.88f), 2.4f);
-				Seg(pathX[i - 1], pathY[i - 1], pathX[i], pathY[i], new SharpDX.Color4(arcPeak.Red, arcPeak.Green, arcPeak.Blue, 0.95f), 1.05f);
+				Seg(pathX[i - 1], pathY[i - 1], pathX[i], pathY[i], new SharpDX.Color4(arcCore.Red, arcCore.Green, arcCore.Blue, 0.95f), 1.05f);
 			}
 
 			if (live && !inTrade && !float.IsNaN(yF) && n > 2)
@@ -1033,7 +1032,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 				if (start < 0) start = 0;
 				for (int i = start; i < n; i++)
 				{
-					float u = (float)(i - start) / (float)Math.Max(1, n - 1 - start);
+					float u = (float)(i - start) / Math.Max(1, n - 1 - start);
 					float a = 0.03f + 0.13f * u;
 					float barTop = Math.Min(pathY[i], yF);
 					float height = Math.Abs(pathY[i] - yF);
@@ -1043,10 +1042,10 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 				}
 			}
 
-			float ms = Math.Max(5.5f, Math.Min(9.5f, bw * 0.42f));
+			float markerR = Math.Max(5.5f, Math.Min(9.5f, bw * 0.42f));
 			for (int i = 0; i < n; i++)
 			{
-				bool peakPt = false;
+				bool turnPt = false;
 				if (i > 0 && i < n - 1)
 				{
 					// A point counts as a turning point when it is at or above the previous value
@@ -1054,13 +1053,13 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 					// last point. The first and last points are never marked.
 					bool topPt = pathV[i] >= pathV[i - 1] && pathV[i] > pathV[i + 1];
 					bool bottomPt = pathV[i] <= pathV[i - 1] && pathV[i] < pathV[i + 1];
-					peakPt = topPt || bottomPt;
+					turnPt = topPt || bottomPt;
 				}
-				if (peakPt)
+				if (turnPt)
 				{
-					RenderTarget.FillEllipse(new SharpDX.Direct2D1.Ellipse(new SharpDX.Vector2(pathX[i], pathY[i]), ms, ms * 0.82f), B(arcLine));
-					RenderTarget.DrawEllipse(new SharpDX.Direct2D1.Ellipse(new SharpDX.Vector2(pathX[i], pathY[i]), ms, ms * 0.82f), B(HotCol(0.9f)), 1.3f);
-					RenderTarget.FillEllipse(new SharpDX.Direct2D1.Ellipse(new SharpDX.Vector2(pathX[i] - ms * 0.22f, pathY[i] - ms * 0.26f), ms * 0.28f, ms * 0.2f), B(C(255, 255, 255, 0.28f)));
+					RenderTarget.FillEllipse(new SharpDX.Direct2D1.Ellipse(new SharpDX.Vector2(pathX[i], pathY[i]), markerR, markerR * 0.82f), B(arcLine));
+					RenderTarget.DrawEllipse(new SharpDX.Direct2D1.Ellipse(new SharpDX.Vector2(pathX[i], pathY[i]), markerR, markerR * 0.82f), B(HotCol(0.9f)), 1.3f);
+					RenderTarget.FillEllipse(new SharpDX.Direct2D1.Ellipse(new SharpDX.Vector2(pathX[i] - markerR * 0.22f, pathY[i] - markerR * 0.26f), markerR * 0.28f, markerR * 0.2f), B(C(255, 255, 255, 0.28f)));
 				}
 			}
 

@@ -112,8 +112,8 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 		/// </summary>
 		private float coilTop;
 		private float coilH;
-		private double chartLo;
-		private double chartHi;
+		private double coilLo;
+		private double coilHi;
 
 		/// <summary>
 		/// EMA of chart closes behind the pressure dots; it is seeded with the first close rather
@@ -140,9 +140,9 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 		/// Platform RSI on the RSI series. It is used for drawing the strip and as a readiness
 		/// flag; the entry logic reads rsiHist, which rsiCalc fills.
 		/// </summary>
-		private RSI            rsi5;
+		private RSI            rsi;
 		private TaldetoRecallRsi rsiCalc;
-		private ATR            atr5;
+		private ATR            atr;
 		/// <summary>
 		/// Bars-array indexes of the series used for pivots and for RSI, chosen in
 		/// BindRecallSeries. They can point at the same series when no second series was added.
@@ -153,7 +153,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 		/// True when the chart itself already runs at the RSI seconds; it swaps the roles of the
 		/// two series in BindRecallSeries.
 		/// </summary>
-		private bool arcClock;
+		private bool chartIsRsiSeries;
 
 		/// <summary>
 		/// State of the short setup: the anchor's pivot bar on the pivot series, and the RSI bar at
@@ -399,8 +399,8 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 				// rsiCalc feeds the signal logic through rsiHist. The platform RSI below feeds the
 				// strip. Both use a length of at least 1.
 				rsiCalc = new TaldetoRecallRsi(Math.Max(1, RsiLength));
-				rsi5    = RSI(Closes[rsiIdx], RsiLength, Math.Max(1, RsiSmoothLength));
-				atr5    = ATR(Closes[rsiIdx], Math.Max(1, AtrPeriod));
+				rsi    = RSI(Closes[rsiIdx], RsiLength, Math.Max(1, RsiSmoothLength));
+				atr    = ATR(Closes[rsiIdx], Math.Max(1, AtrPeriod));
 				ResetVirtualPosition();
 				// Gives UpdateVirtualPosition the session end times it uses to flatten before the
 				// close.
@@ -516,7 +516,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 			if (pressSeries != null)
 				pressSeries[0] = Pressure();
 			if (coilSeries != null)
-				coilSeries[0] = rsi5 != null && rsiIdx >= 0 && CurrentBars[rsiIdx] >= 0 ? RsiAgo(0) : double.NaN;
+				coilSeries[0] = rsi != null && rsiIdx >= 0 && CurrentBars[rsiIdx] >= 0 ? RsiAgo(0) : double.NaN;
 			if (lockSeries != null)
 				lockSeries[0] = SetupCode();
 
@@ -550,11 +550,11 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 		// ---------------------------------------------------------------------
 		private void WireRecallSeries()
 		{
-			arcClock = BarsPeriod != null
+			chartIsRsiSeries = BarsPeriod != null
 				&& BarsPeriod.BarsPeriodType == BarsPeriodType.Second
 				&& BarsPeriod.Value == Math.Max(1, RsiSeriesSeconds);
 
-			if (arcClock)
+			if (chartIsRsiSeries)
 			{
 				AddDataSeries(BarsPeriodType.Second, 1);
 				return;
@@ -565,13 +565,13 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 		}
 
 		/// <summary>
-		/// With arcClock, the chart is the RSI series and the added 1-second series finds pivots.
+		/// With chartIsRsiSeries, the chart is the RSI series and the added 1-second series finds pivots.
 		/// Otherwise the chart finds pivots and index 1 is the RSI series, or index 0 when nothing
 		/// was added.
 		/// </summary>
 		private void BindRecallSeries()
 		{
-			if (arcClock && BarsArray.Length > 1)
+			if (chartIsRsiSeries && BarsArray.Length > 1)
 			{
 				rsiIdx     = 0;
 				primaryIdx = 1;
@@ -587,7 +587,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 		/// </summary>
 		private bool HasEnoughData()
 		{
-			if (rsi5 == null || BarsArray.Length == 0 || primaryIdx < 0 || rsiIdx < 0)
+			if (rsi == null || BarsArray.Length == 0 || primaryIdx < 0 || rsiIdx < 0)
 				return false;
 			int pivotNeed = PivotLookbackBars * 2 + 5;
 			int rsiNeed   = RsiLength + 5;
@@ -728,7 +728,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 				return false;
 			if (CurrentBars[primaryIdx] - peakAnchorPrimaryBar > AnchorMaxAgePrimaryBars)
 				return true;
-			if (peakDeparted && rsi5 != null && CurrentBars[rsiIdx] >= 1
+			if (peakDeparted && rsi != null && CurrentBars[rsiIdx] >= 1
 				&& peakAnchor - TouchTolerance - RsiAgo(0) <= MinDepartureRsi)
 				return false;
 			return true;
@@ -746,7 +746,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 				return false;
 			if (CurrentBars[primaryIdx] - valleyAnchorPrimaryBar > AnchorMaxAgePrimaryBars)
 				return true;
-			if (valleyDeparted && rsi5 != null && CurrentBars[rsiIdx] >= 1
+			if (valleyDeparted && rsi != null && CurrentBars[rsiIdx] >= 1
 				&& RsiAgo(0) - (valleyAnchor + TouchTolerance) <= MinDepartureRsi)
 				return false;
 			return true;
@@ -759,7 +759,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 		/// </summary>
 		private void UpdateDepartureState()
 		{
-			if (rsi5 == null || CurrentBars[rsiIdx] < 1)
+			if (rsi == null || CurrentBars[rsiIdx] < 1)
 				return;
 
 			if (!double.IsNaN(peakAnchor) && !peakUsed)
@@ -834,7 +834,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 		{
 			longSignal  = false;
 			shortSignal = false;
-			if (rsi5 == null || CurrentBars[rsiIdx] < 2)
+			if (rsi == null || CurrentBars[rsiIdx] < 2)
 				return;
 
 			double rsiNow          = RsiAgo(0);
@@ -910,7 +910,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 				Historical       = State != State.Realtime,
 				Depth            = depth,
 				Pips             = pips,
-				Atr              = atr5 != null && rsiIdx >= 0 && CurrentBars[rsiIdx] >= AtrPeriod ? atr5[0] : 0,
+				Atr              = atr != null && rsiIdx >= 0 && CurrentBars[rsiIdx] >= AtrPeriod ? atr[0] : 0,
 				TickSz           = TickSize
 			});
 
@@ -925,8 +925,8 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 			Print("TSR FIRE  " + Times[rsiIdx][0].ToString("yyyy-MM-dd HH:mm:ss")
 				+ "  " + (dir > 0 ? "LONG " : "SHORT")
 				+ "  @ " + fillPx.ToString("0.00")
-				+ "  rsiNow=" + (rsi5 != null ? RsiAgo(0).ToString("0.00") : "?")
-				+ "  rsiPrev=" + (rsi5 != null ? RsiAgo(1).ToString("0.00") : "?")
+				+ "  rsiNow=" + (rsi != null ? RsiAgo(0).ToString("0.00") : "?")
+				+ "  rsiPrev=" + (rsi != null ? RsiAgo(1).ToString("0.00") : "?")
 				+ "  anchor=" + (dir > 0 ? valleyAnchor : peakAnchor).ToString("0.00")
 				+ "  rsiBar=" + CurrentBars[rsiIdx]
 				+ "  chartBar=" + chartBar
@@ -989,7 +989,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 		/// </summary>
 		private double DistanceFor(bool peak)
 		{
-			if (rsi5 == null || rsiIdx < 0 || CurrentBars[rsiIdx] < 1)
+			if (rsi == null || rsiIdx < 0 || CurrentBars[rsiIdx] < 1)
 				return double.NaN;
 			double rsiNow = RsiAgo(0);
 			if (!peak)
@@ -1174,7 +1174,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 					ActiveAnchor(),
 					ActiveDepth(),
 					ActiveDistance(),
-					rsi5 != null && rsiIdx >= 0 && CurrentBars[rsiIdx] >= 0 ? RsiAgo(0) : double.NaN);
+					rsi != null && rsiIdx >= 0 && CurrentBars[rsiIdx] >= 0 ? RsiAgo(0) : double.NaN);
 			}
 			catch
 			{
@@ -1419,7 +1419,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 				{
 					dir = peakDeparted ? -1 : 1;
 				}
-				else if (rsi5 != null && CurrentBars[rsiIdx] >= 0)
+				else if (rsi != null && CurrentBars[rsiIdx] >= 0)
 				{
 					double toPeak = Math.Abs(RsiAgo(0) - peakAnchor);
 					dir = Math.Abs(RsiAgo(0) - valleyAnchor) <= toPeak ? 1 : -1;
@@ -1530,7 +1530,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 			bias      = dir;
 
 			bool rsiNear = false;
-			if (departed && rsi5 != null && CurrentBars[rsiIdx] >= 0)
+			if (departed && rsi != null && CurrentBars[rsiIdx] >= 0)
 				rsiNear = Math.Abs(RsiAgo(0) - anchor) <= MinDepartureRsi;
 
 			// Example: 48 approach ticks at 0.25 means price counts as near within 12 points of
@@ -2651,7 +2651,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 		/// </summary>
 		private void RenderCoil(ChartControl chartControl)
 		{
-			if (!StripLive() || rsi5 == null || rsiIdx < 0 || BarsArray == null || rsiIdx >= BarsArray.Length || BarsArray[rsiIdx] == null)
+			if (!StripLive() || rsi == null || rsiIdx < 0 || BarsArray == null || rsiIdx >= BarsArray.Length || BarsArray[rsiIdx] == null)
 				return;
 
 			float bottom = StripBottom();
@@ -2784,8 +2784,8 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 			// Shared with CoilY and RenderFieldGate and set before either is used below.
 			coilTop = top + 24f;
 			coilH   = height - 32f;
-			chartLo = lo;
-			chartHi = hi;
+			coilLo = lo;
+			coilHi = hi;
 
 			Fill(ChartPanel.X, top, width, height, PanelCol(0.98f));
 			Fill(ChartPanel.X, top, width, 2f, DimCol(0.4f));
@@ -3030,13 +3030,13 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 		private bool TryRsiAbs(int abs, out double v)
 		{
 			v = 0;
-			if (rsi5 == null || abs < 0)
+			if (rsi == null || abs < 0)
 				return false;
 			try
 			{
-				if (!rsi5.IsValidDataPointAt(abs))
+				if (!rsi.IsValidDataPointAt(abs))
 					return false;
-				v = rsi5.GetValueAt(abs);
+				v = rsi.GetValueAt(abs);
 			}
 			catch
 			{
@@ -3098,10 +3098,10 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto
 		/// </summary>
 		private float CoilY(double v)
 		{
-			double span = chartHi - chartLo;
+			double span = coilHi - coilLo;
 			if (span <= 0)
 				return coilTop + coilH * 0.5f;
-			double frac = (chartHi - v) / span;
+			double frac = (coilHi - v) / span;
 			if (frac < 0)
 				frac = 0;
 			if (frac > 1)
