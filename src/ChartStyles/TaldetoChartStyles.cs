@@ -162,16 +162,16 @@ namespace NinjaTrader.NinjaScript.ChartStyles
             if (panel == null) { return y; }
             float H = panel.H;
             if (H < 8f) { return y; }
-            float rgap = baseY - panel.Y;
+            float bandH = baseY - panel.Y;
             // The squeeze applies only when the band above baseY is at least 24px tall and baseY
             // sits more than 8px above the floor. Otherwise there is no lane worth making room
             // for.
-            if (rgap < 24f || rgap >= H - 8f) { return y; }
-            // Worked: panel Y 100, H 400 and baseY 400 give rgap 300. A y of 300 has t 0.5 and
+            if (bandH < 24f || bandH >= H - 8f) { return y; }
+            // Worked: panel Y 100, H 400 and baseY 400 give bandH 300. A y of 300 has t 0.5 and
             // maps to 250, and the floor y of 500 maps to 400.
             float t = (y - panel.Y) / H;
             if (t < 0f) { t = 0f; } else if (t > 1f) { t = 1f; }
-            return panel.Y + t * rgap;
+            return panel.Y + t * bandH;
         }
 
         #endregion
@@ -271,10 +271,10 @@ namespace NinjaTrader.NinjaScript.ChartStyles
             // without a jump.
             if (CorridorScrollSeconds > 0.05)
                 offset = (float)(DateTime.Now.TimeOfDay.TotalSeconds / CorridorScrollSeconds % 1.0);
-            // yFloor is the panel's top edge and yCeil its bottom edge in screen coordinates; each
+            // yTop is the panel's top edge and yBottom its bottom edge in screen coordinates; each
             // wall's inner edge lies depth in from its edge.
-            float yFloor = ly;
-            float yCeil = ly + lh;
+            float yTop = ly;
+            float yBottom = ly + lh;
             const int kSlats = 18;
             for (int k = 1; k <= kSlats; k++)
             {
@@ -286,8 +286,8 @@ namespace NinjaTrader.NinjaScript.ChartStyles
                 float av = 0.085f / (1f + 0.32f * (k - 1));
                 if (av < 0.004f) { break; }
                 // The bottom slat mirrors the top one, measured up from the panel's bottom edge.
-                Box(lx, yFloor + depth - f, lw, 1.4f, Col(cr, cg, cb, av));
-                Box(lx, yCeil - depth + f - 1.4f, lw, 1.4f, Col(cr, cg, cb, av));
+                Box(lx, yTop + depth - f, lw, 1.4f, Col(cr, cg, cb, av));
+                Box(lx, yBottom - depth + f - 1.4f, lw, 1.4f, Col(cr, cg, cb, av));
             }
 
             // Seams: one faint line wherever the bar clock moves to a new
@@ -664,7 +664,7 @@ namespace NinjaTrader.NinjaScript.ChartStyles
             float W = (float)chartControl.Properties.BarDistance - 2.2f;
             if (W < 3f) { W = 3f; }
             if (W > 26f) { W = 26f; }
-            float face = W * 0.5f;
+            float halfW = W * 0.5f;
             float wickW = Math.Max(1.4f, W * 0.16f);
 
             // FromIndex may be negative and to may pass the last bar; such indexes are skipped.
@@ -676,8 +676,8 @@ namespace NinjaTrader.NinjaScript.ChartStyles
                 double c = bars.GetClose(i);
                 float wickTop = chartScale.GetYByValue(bars.GetHigh(i));
                 float wickBot = chartScale.GetYByValue(bars.GetLow(i));
-                float oy = chartScale.GetYByValue(o);
-                float cyy = chartScale.GetYByValue(c);
+                float openY = chartScale.GetYByValue(o);
+                float closeY = chartScale.GetYByValue(c);
                 float x = chartControl.GetXByBarIndex(chartBars, i);
                 // A bar whose close equals its open counts as up.
                 bool up = c >= o;
@@ -687,7 +687,6 @@ namespace NinjaTrader.NinjaScript.ChartStyles
                 SharpDX.Direct2D1.Brush fillBrush = chartControl.GetBarOverrideBrush(chartBars, i);
                 SharpDX.Direct2D1.Brush outline = chartControl.GetCandleOutlineOverrideBrush(chartBars, i);
                 if (fillBrush == null) { fillBrush = up ? UpBrushDX : DownBrushDX; }
-                SharpDX.Direct2D1.Brush backFill = fillBrush;
                 SharpDX.Direct2D1.Brush strokeDx = outline ?? (up ? Stroke.BrushDX : Stroke2.BrushDX);
 
                 // Wick: a thin bar from high to low in the outline brush.
@@ -699,10 +698,10 @@ namespace NinjaTrader.NinjaScript.ChartStyles
                 RenderTarget.FillRectangle(wickRect, strokeDx);
 
                 // Body: open to close, at least 2px tall, filled and outlined.
-                SharpDX.RectangleF body = new SharpDX.RectangleF(x - face,
-                    Math.Min(oy, cyy), W, Math.Max(2f, Math.Abs(cyy - oy)));
-                TransformBrush(backFill, body);
-                RenderTarget.FillRectangle(body, backFill);
+                SharpDX.RectangleF body = new SharpDX.RectangleF(x - halfW,
+                    Math.Min(openY, closeY), W, Math.Max(2f, Math.Abs(closeY - openY)));
+                TransformBrush(fillBrush, body);
+                RenderTarget.FillRectangle(body, fillBrush);
                 // The body outline uses the same brush as the wick, 1.1px wide.
                 RenderTarget.DrawRectangle(body, strokeDx, 1.1f);
             }
@@ -718,21 +717,21 @@ namespace NinjaTrader.NinjaScript.ChartStyles
 
                 // Each brush is frozen when it can be, so it can no longer change and can be
                 // shared across threads.
-                var idle = new SolidColorBrush(Color.FromRgb(26, 178, 214));
-                if (idle.CanFreeze) { idle.Freeze(); }
-                UpBrush = idle;
+                var up = new SolidColorBrush(Color.FromRgb(26, 178, 214));
+                if (up.CanFreeze) { up.Freeze(); }
+                UpBrush = up;
                 var down = new SolidColorBrush(Color.FromRgb(34, 54, 82));
                 if (down.CanFreeze) { down.Freeze(); }
                 DownBrush = down;
 
-                var working = new SolidColorBrush(Color.FromRgb(125, 240, 255));
-                if (working.CanFreeze) { working.Freeze(); }
-                var dim = new SolidColorBrush(Color.FromRgb(78, 120, 160));
-                if (dim.CanFreeze) { dim.Freeze(); }
+                var upOutline = new SolidColorBrush(Color.FromRgb(125, 240, 255));
+                if (upOutline.CanFreeze) { upOutline.Freeze(); }
+                var downOutline = new SolidColorBrush(Color.FromRgb(78, 120, 160));
+                if (downOutline.CanFreeze) { downOutline.Freeze(); }
                 // Stroke is the bright up outline and Stroke2 the dimmer down outline, both 1px
                 // wide by default.
-                Stroke = new NinjaTrader.Gui.Stroke(working, 1f);
-                Stroke2 = new NinjaTrader.Gui.Stroke(dim, 1f);
+                Stroke = new NinjaTrader.Gui.Stroke(upOutline, 1f);
+                Stroke2 = new NinjaTrader.Gui.Stroke(downOutline, 1f);
 
                 ShowBackdrop = true;
                 BackdropGlow = 60;
@@ -747,7 +746,7 @@ namespace NinjaTrader.NinjaScript.ChartStyles
             }
         }
 
-        #region BIG picture properties
+        #region Properties
 
         [Display(Name = "Taldeto backdrop", GroupName = "Taldeto Breaker Bars", Order = 1)]
         public bool ShowBackdrop { get; set; }
