@@ -84,7 +84,7 @@ namespace NinjaTrader.NinjaScript.Indicators.Taldeto {
 }
 namespace NinjaTrader.NinjaScript
 {
-	#region Taldeto NC 2.0 ZoneBasis enums
+	#region Taldeto zone enums
     /// <summary>
     /// The explicit numbers keep each member's integer value fixed if members are reordered or
     /// added.
